@@ -1,0 +1,12 @@
+namespace ZKTecoSyncService.Protocol;
+
+/// <summary>
+/// How timestamps read from the clock are interpreted before records are buffered.
+/// </summary>
+public enum DeviceTimeMode
+{
+    Raw,
+    Local,
+    UTC,
+    ConfiguredTimeZone
+}
