@@ -13,6 +13,7 @@ namespace ZKTecoSyncService.Tests;
 /// Manual checks against a live terminal; most tests print findings and only some assert, so a pass
 /// does not always mean the behaviour was observed.
 /// </summary>
+[Trait("Category", "External")]
 public class ComRuntimePoC : IAsyncLifetime
 {
     private readonly string _deviceIp;

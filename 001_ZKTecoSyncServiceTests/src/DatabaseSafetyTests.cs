@@ -82,6 +82,7 @@ public class DatabaseSafetyTests
     }
 
     [Fact]
+    [Trait("Category", "External")]
     public void MigrationGuard_OnUpdateRemoved()
     {
         var migrationsDir = Path.Combine(FindProjectRoot(), "database", "migrations");

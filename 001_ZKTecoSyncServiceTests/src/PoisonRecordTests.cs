@@ -358,7 +358,7 @@ public class PoisonRecordTests : IDisposable
         Assert.Equal(10, batch.Count);
         Assert.Equal(1, poison);
 
-        var ids = batch.Select(v => v.BufferId).ToList();
+        var ids = batch.Select(v => v.RowId).ToList();
         // Marking only the returned ids must move all 10 to SENT and leave the quarantined row
         // untouched.
         _buffer.MarkAsSent(ids);

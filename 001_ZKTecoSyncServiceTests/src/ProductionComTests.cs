@@ -13,6 +13,7 @@ namespace ZKTecoSyncService.Tests;
 /// These manual tests need a live device on the network. Some also need a person to punch within 60
 /// seconds.
 /// </summary>
+[Trait("Category", "External")]
 public class ProductionComTests
 {
     private readonly string _ip;

@@ -9,6 +9,7 @@ namespace ZKTecoSyncService.Tests;
 /// Fixture for on-device checks against one time clock; every test needs a reachable device and
 /// several need someone to punch on it, so none of them pass on a machine without one.
 /// </summary>
+[Trait("Category", "External")]
 public class RuntimePoC : IAsyncLifetime
 {
     private readonly string _deviceIp;
@@ -545,8 +546,8 @@ PROVEN — RUNTIME: [Best threading model for production]
         // The connect timeout is 5 s and the receive timeout 10 s, so a silent device takes about
         // 10 s to time out on a read.
         var client = new ZKTecoClient(_deviceIp, _devicePort, _commKey,
-            socketTimeoutMs: 5000,
-            socketRecvTimeoutMs: 10000);
+            connectTimeoutMs: 5000,
+            readTimeoutMs: 10000);
 
         // Registered for disposal in DisposeAsync, so callers must not dispose the client
         // themselves.

@@ -109,7 +109,7 @@ public class TEST1B_ProductionPipeline
                     var swPersist = Stopwatch.StartNew();
                     try
                     {
-                        var result = bufferService.BufferLog(log, correlationId: null, priority: 1);
+                        var result = bufferService.BufferLog(log, batchId: null, priority: 1);
                         // A FallbackSaved result from the consumer side is counted in the same
                         // sqliteFallback total as queue-full fallbacks from the producer.
                         if (result == BufferResult.FallbackSaved) Interlocked.Increment(ref sqliteFallback);

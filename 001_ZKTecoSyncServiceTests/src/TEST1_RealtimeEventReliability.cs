@@ -15,6 +15,7 @@ namespace ZKTecoSyncService.Tests;
 /// - Test 1A (Controlled): Operator performs exact N punches
 /// - Test 1B (Passive): No expected count, observe natural traffic
 /// </summary>
+[Trait("Category", "External")]
 public class TEST1_RealtimeEventReliability
 {
     private readonly string _deviceIp;

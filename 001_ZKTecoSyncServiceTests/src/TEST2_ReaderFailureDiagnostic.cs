@@ -12,6 +12,7 @@ namespace ZKTecoSyncService.Tests;
 
 #pragma warning disable CS0618 // Type or member is obsolete
 
+[Trait("Category", "External")]
 public class TEST2_ReaderFailureDiagnostic
 {
     /// <summary>

@@ -14,6 +14,7 @@ namespace ZKTecoSyncService.Tests
     /// These are hardware tests run against a live time clock. Each scenario connects, reads the
     /// log and enumerates it twice, with a stronger recovery step between the two sessions.
     /// </summary>
+    [Trait("Category", "External")]
     public class TEST3_RecoveryBoundary
     {
         private readonly string _ip;

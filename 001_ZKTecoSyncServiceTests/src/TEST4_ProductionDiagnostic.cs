@@ -19,6 +19,7 @@ namespace ZKTecoSyncService.Tests;
 /// Phase D: single-device stability snapshot.
 /// Phase E: controlled recovery experiments.
 /// </summary>
+[Trait("Category", "External")]
 public partial class TEST4_ProductionDiagnostic
 {
     /// <summary>

@@ -12,6 +12,7 @@ namespace ZKTecoSyncService.Tests;
 /// Hardware tests against a live terminal. DetectAndTrap records a fault snapshot, and RecoverE1
 /// and RecoverE2 test the two ways of getting reads working again.
 /// </summary>
+[Trait("Category", "External")]
 public class TEST5_FailureTrap
 {
     private readonly ITestOutputHelper _output;

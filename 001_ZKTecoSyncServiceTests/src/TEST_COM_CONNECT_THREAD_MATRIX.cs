@@ -14,6 +14,7 @@ namespace ZKTecoSyncService.Tests
     /// A-D szcenáriók CSAK tesztelési célokra vannak.
     /// Production model csak E szcenáriót használhat.
     /// </summary>
+    [Trait("Category", "External")]
     public class TEST_COM_CONNECT_THREAD_MATRIX
     {
         private readonly ITestOutputHelper _output;

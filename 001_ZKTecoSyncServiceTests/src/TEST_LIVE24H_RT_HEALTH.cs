@@ -11,6 +11,7 @@ namespace ZKTecoSyncService.Tests
     /// TEST-LIVE24H-RT-HEALTH: Verify whether the SDK's internal RT client remains alive over time
     /// using strict validation: Connect_Net, RegEvent, then periodic ReadRTLog/GetRTLog probes.
     /// </summary>
+    [Trait("Category", "External")]
     public class TEST_LIVE24H_RT_HEALTH
     {
         private readonly ITestOutputHelper _output;

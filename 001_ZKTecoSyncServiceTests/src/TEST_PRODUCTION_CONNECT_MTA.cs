@@ -15,6 +15,7 @@ namespace ZKTecoSyncService.Tests
     ///   1. Direct CZKEMClass::Connect_Net on MTA thread — proves the pattern works
     ///   2. ZKTecoProtocol with non-routable IP — proves the class returns MTA-style error
     /// </summary>
+    [Trait("Category", "External")]
     public class TEST_PRODUCTION_CONNECT_MTA
     {
         private readonly ITestOutputHelper _output;

@@ -114,11 +114,15 @@ public class Program
             .ConfigureLogging(logging =>
             {
                 logging.AddConsole();
-                logging.AddEventLog(settings =>
+                // The Windows event log exists only on Windows; elsewhere adding it throws.
+                if (OperatingSystem.IsWindows())
                 {
-                    settings.SourceName = "ZKTecoSyncService";
-                    settings.LogName = "Application";
-                });
+                    logging.AddEventLog(settings =>
+                    {
+                        settings.SourceName = "ZKTecoSyncService";
+                        settings.LogName = "Application";
+                    });
+                }
             })
             .Build();
 
@@ -212,7 +216,7 @@ public class Program
                 Console.WriteLine("  " + new string('-', 65));
                 foreach (var log in logs.Take(10))
                 {
-                    Console.WriteLine($"  {log.PersonnelCode,-10} {log.PunchTime:yyyy-MM-dd HH:mm:ss,-20} {log.PunchType,-6} {log.VerifyMode,-18} {log.WorkCode}");
+                    Console.WriteLine($"  {log.PersonnelCode,-10} {log.PunchTime.ToString("yyyy-MM-dd HH:mm:ss"),-20} {log.PunchType,-6} {log.VerifyMode,-18} {log.WorkCode}");
                 }
                 if (logs.Count > 10)
                 {

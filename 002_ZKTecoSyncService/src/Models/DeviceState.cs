@@ -8,6 +8,7 @@ public enum DeviceState
     Disconnected,
     Connecting,
     CatchingUp,
+    EventsEnabled,
     Live,
     Reconnecting,
     Faulted

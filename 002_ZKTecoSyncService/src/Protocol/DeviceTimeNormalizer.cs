@@ -23,7 +23,7 @@ public sealed class DeviceTimeNormalizer
 
     public DeviceTimeMode Mode => _mode;
 
-    public DeviceTimeNormalizer(string mode, string? timeZoneId, ILogger? logger = null)
+    public DeviceTimeNormalizer(string mode, string? timeZoneId = null, ILogger? logger = null)
     {
         _logger = logger;
 

@@ -457,9 +457,9 @@ public sealed class ZKTecoClient : IAsyncDisposable
         var logs = new List<AttendanceLog>();
         int offset = 0;
 
-        // Each pass needs 20 bytes available from the current offset. When a record throws, the
-        // catch moves forward one byte to try to resynchronise, and counts the failure.
-        while (offset + 20 <= data.Length)
+        // Each pass needs one whole 18-byte record from the current offset. When a record throws,
+        // the catch moves forward one byte to try to resynchronise, and counts the failure.
+        while (offset + 18 <= data.Length)
         {
             try
             {

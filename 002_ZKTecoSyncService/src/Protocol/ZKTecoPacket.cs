@@ -52,7 +52,7 @@ public static class ZKTecoPacket
     /// <summary>
     /// Builds a ZKTeco packet: 16-byte header followed by the data.
     /// </summary>
-    public static byte[] Build(ushort command, byte[]? data, uint sessionId, uint replyId)
+    public static byte[] Build(ushort command, byte[]? data, uint sessionId = 0, uint replyId = 0)
     {
         // A null payload becomes an empty array, giving a header-only packet of exactly 16 bytes.
         data ??= [];

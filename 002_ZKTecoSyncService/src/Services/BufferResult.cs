@@ -8,5 +8,6 @@ public enum BufferResult
     Inserted,
     Duplicate,
     CapacityFull,
-    DeadLetter
+    DeadLetter,
+    FallbackSaved
 }

@@ -504,7 +504,7 @@ public class DeviceConnection : IDisposable
                             info.OldestBufferedAt = _bufferService.GetOldestPendingAt()?.ToString("yyyy-MM-dd HH:mm:ss");
                             info.DroppedRecords = _bufferService.TotalDroppedUnsynced;
                             info.DeadLetterCount = _bufferService.GetDeadLetterCount();
-                            info.StaleBufferCount = _bufferService.GetStaleBufferCount(_device.Ip, _device.Port, ageThresholdMinutes: 30);
+                            info.StaleBufferCount = _bufferService.GetStaleBufferCount(_device.Ip, _device.Port, staleMinutes: 30);
                             info.LastError = _lastError;
                             info.LastSuccessfulSync = _lastSuccessfulSync?.ToString("yyyy-MM-dd HH:mm:ss");
                             info.LastPunchTime = _lastPunchTime;
@@ -633,7 +633,7 @@ public class DeviceConnection : IDisposable
                 if (_lastUploadBatchStartUtc != DateTime.MinValue &&
                     (DateTime.UtcNow - _lastUploadBatchStartUtc).TotalSeconds > UploadBatchStuckSeconds)
                 {
-                    var reset = _bufferService.ResetStuckSending(_device.Ip, _device.Port, ageThresholdHours: 2);
+                    var reset = _bufferService.ResetStuckSending(_device.Ip, _device.Port, stuckMinutes: 2);
                     if (reset > 0)
                     {
                         LogEvent("RESET_STUCK_SENDING", $"Reset {reset} stuck SENDING records (batch stuck >{UploadBatchStuckSeconds}s)", LogLevel.Information);
@@ -646,7 +646,7 @@ public class DeviceConnection : IDisposable
                 var (pending, poisonCount) = _bufferService.GetPendingLogs(
                     _device.Ip,
                     _device.Port,
-                    batchSize: 200);
+                    limit: 200);
 
                 if (poisonCount > 0)
                 {

@@ -228,7 +228,7 @@ public sealed class OfflineBufferService : IDisposable
             transaction.Commit();
             // INSERT OR IGNORE reports zero rows when the unique dedup index already holds this
             // punch, which is how a duplicate is told apart from a new record.
-            return rows > 0 ? BufferResult.Buffered : BufferResult.Duplicate;
+            return rows > 0 ? BufferResult.Inserted : BufferResult.Duplicate;
         }
         finally
         {
@@ -285,7 +285,7 @@ public sealed class OfflineBufferService : IDisposable
             var rows = cmd.ExecuteNonQuery();
             // A duplicate keeps the existing row's priority and batch; INSERT OR IGNORE does not
             // raise an existing record to priority 1.
-            return rows > 0 ? BufferResult.Buffered : BufferResult.Duplicate;
+            return rows > 0 ? BufferResult.Inserted : BufferResult.Duplicate;
         }
         finally
         {

@@ -88,7 +88,7 @@ public partial class ZKTecoProtocol : IDisposable
             finally { done.Set(); }
         });
 
-        thread.SetApartmentState(ApartmentState.STA);
+        thread.TrySetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
 
@@ -126,7 +126,7 @@ public partial class ZKTecoProtocol : IDisposable
             finally { done.Set(); }
         });
 
-        thread.SetApartmentState(ApartmentState.STA);
+        thread.TrySetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
 
@@ -507,7 +507,7 @@ public partial class ZKTecoProtocol : IDisposable
                 }
             });
 
-            readThread.SetApartmentState(ApartmentState.STA);
+            readThread.TrySetApartmentState(ApartmentState.STA);
             readThread.IsBackground = true;
             readThread.Start();
 
