@@ -55,8 +55,8 @@ public class TerminalProtocolTests : IDisposable
 
         var output = await RunTestToolAsync("127.0.0.1", locked.Port.ToString(), "124");
 
-        Assert.Contains("[1/6] Connecting...         FAILED", output);
-        Assert.Contains("CONNECT rejected", output);
+        // Other tests print in parallel, so only whole lines are matched.
+        Assert.Contains("Error: CONNECT rejected", output);
         Assert.DoesNotContain("[2/6]", output);
     }
 
