@@ -59,8 +59,9 @@ public sealed class Terminal : IDisposable
     public bool EmptyRead { get; set; }
     /// <summary>Receives a line for each session and each command worth telling.</summary>
     public Action<string>? Log { get; set; }
-    /// <summary>The bound port, which is a free one when 0 was asked for.</summary>
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+    /// <summary>The bound address; its port is a free one when 0 was asked for.</summary>
+    public IPEndPoint EndPoint => (IPEndPoint)_listener.LocalEndpoint;
+    public int Port => EndPoint.Port;
 
     public Terminal(IPAddress address, int port, int commKey, IEnumerable<Punch> punches)
     {

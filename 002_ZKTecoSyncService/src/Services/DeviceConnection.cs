@@ -726,9 +726,10 @@ public class DeviceConnection : IDisposable
                 else
                 {
                     var rejectedIndices = result.RejectedRecords?.Select(r => r.Index).ToHashSet() ?? new HashSet<int>();
-                    // A failed response that still imported some records is handled like a partial
-                    // ack. Rejected rows go to dead letter with a different reason.
-                    if (rejectedIndices.Count > 0 && result.Imported > 0)
+                    // A reply that names rejected records is an answer, even when nothing was
+                    // imported: rejected rows go to dead letter with a different reason and the
+                    // rest are marked sent, so a wholly rejected batch is not retried forever.
+                    if (rejectedIndices.Count > 0)
                     {
                         var acceptedIds = new List<long>();
                         var rejectedRowIds = new List<long>();

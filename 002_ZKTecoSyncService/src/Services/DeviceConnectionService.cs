@@ -118,6 +118,11 @@ public class DeviceConnectionService : IDisposable
 
     public async Task RefreshDevicesAsync()
     {
+        // A list that could not be fetched (API down, 401) reads as empty and says nothing about
+        // which devices are configured, so the running connections are kept until the API answers.
+        if (!await _apiService.IsAvailableAsync())
+            return;
+
         var devices = await _apiService.GetDevicesAsync();
         devices = FilterDevicesForPilot(devices);
 

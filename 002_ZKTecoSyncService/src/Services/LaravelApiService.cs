@@ -146,7 +146,8 @@ public class LaravelApiService
                 Skipped = syncResponse.Skipped,
                 Duplicates = syncResponse.Duplicates,
                 Total = logs.Count,
-                Ack = true
+                Ack = true,
+                RejectedRecords = syncResponse.RejectedRecords
             };
         }
         catch (Exception ex)

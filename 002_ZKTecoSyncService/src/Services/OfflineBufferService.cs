@@ -171,6 +171,28 @@ public sealed class OfflineBufferService : IDisposable
             using var connection = OpenConnection();
             using var transaction = connection.BeginTransaction();
 
+            // A punch already in dead letter is not buffered again, so a full read of the device
+            // does not resend a record the server has refused. Punch times are stored as ISO 8601
+            // UTC for consistent comparison with DB timestamps.
+            var punchTimeUtc = log.PunchTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            using (var deadCmd = connection.CreateCommand())
+            {
+                deadCmd.Transaction = transaction;
+                deadCmd.CommandText = @"
+                    SELECT COUNT(*) FROM dead_letter_punches
+                    WHERE device_ip = $ip AND device_port = $port AND personnel_code = $pin AND punch_time = $time
+                    AND punch_type = $type AND verify_mode = $verify AND work_code = $workcode";
+                deadCmd.Parameters.AddWithValue("$ip", log.DeviceIp);
+                deadCmd.Parameters.AddWithValue("$port", log.DevicePort);
+                deadCmd.Parameters.AddWithValue("$pin", log.PersonnelCode);
+                deadCmd.Parameters.AddWithValue("$time", punchTimeUtc);
+                deadCmd.Parameters.AddWithValue("$type", log.PunchType);
+                deadCmd.Parameters.AddWithValue("$verify", log.VerifyMode ?? "");
+                deadCmd.Parameters.AddWithValue("$workcode", log.WorkCode);
+                if ((long)deadCmd.ExecuteScalar()! > 0)
+                    return BufferResult.DeadLetter;
+            }
+
             // Only PENDING and SENDING rows count toward the cap; SENT, QUARANTINED and
             // dead-letter rows do not use up capacity.
             var activeCount = GetActiveCount(connection, transaction);
@@ -202,8 +224,6 @@ public sealed class OfflineBufferService : IDisposable
             }
 
             var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-            // Normalize punch time to ISO 8601 UTC for consistent comparison with DB timestamps
-            var punchTimeUtc = log.PunchTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             using var cmd = connection.CreateCommand();
             cmd.Transaction = transaction;
             cmd.CommandText = @"
