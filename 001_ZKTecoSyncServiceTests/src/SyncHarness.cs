@@ -104,9 +104,11 @@ public sealed class SyncHarness : IAsyncDisposable
         Query("SELECT personnel_code, rejection_reason FROM dead_letter_punches ORDER BY id");
 
     /// <summary>Runs one statement on the buffer file and returns its first value.</summary>
-    public object? Sql(string sql)
+    public object? Sql(string sql) => Sql(DbPath, sql);
+
+    public static object? Sql(string dbPath, string sql)
     {
-        using var connection = new SqliteConnection($"Data Source={DbPath}");
+        using var connection = new SqliteConnection($"Data Source={dbPath}");
         connection.Open();
         using var cmd = connection.CreateCommand();
         cmd.CommandText = sql;
@@ -124,6 +126,19 @@ public sealed class SyncHarness : IAsyncDisposable
         while (reader.Read())
             rows.Add((reader.GetString(0), reader.IsDBNull(1) ? "" : reader.GetString(1)));
         return rows;
+    }
+
+    /// <summary>Runs a DeviceConnection for the length of a test.</summary>
+    public static async Task RunAsync(DeviceConnection connection, Func<Task> whileRunning)
+    {
+        var run = connection.StartAsync(CancellationToken.None);
+        try { await whileRunning(); }
+        finally
+        {
+            connection.Stop();
+            // A stop during the error backoff ends the run with a cancellation.
+            try { await run; } catch (OperationCanceledException) { }
+        }
     }
 
     public static async Task WaitUntil(Func<bool> condition, string what, int seconds = 30)

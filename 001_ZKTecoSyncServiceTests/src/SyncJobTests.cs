@@ -204,18 +204,6 @@ public class SyncUploadTests
 /// </summary>
 public class SyncFailureTests
 {
-    private static async Task RunAsync(DeviceConnection connection, Func<Task> whileRunning)
-    {
-        var run = connection.StartAsync(CancellationToken.None);
-        try { await whileRunning(); }
-        finally
-        {
-            connection.Stop();
-            // A stop during the error backoff ends the run with a cancellation.
-            try { await run; } catch (OperationCanceledException) { }
-        }
-    }
-
     [Fact]
     public async Task Upload_Unauthorized_IsPermanent_DeadLetterAfterFiveAttempts()
     {
@@ -225,7 +213,7 @@ public class SyncFailureTests
         // 1001 has been tried four times already; this upload is its fifth.
         h.Sql("UPDATE buffered_punches SET attempt_count = 4 WHERE personnel_code = '1001'");
 
-        await RunAsync(h.Connection(h.ApiService("wrong-token")),
+        await SyncHarness.RunAsync(h.Connection(h.ApiService("wrong-token")),
             () => SyncHarness.WaitUntil(() => h.DeadLetters().Count == 1, "1001 dead-lettered"));
 
         Assert.Equal([("1001", "max_retries_exceeded")], h.DeadLetters());
@@ -239,7 +227,7 @@ public class SyncFailureTests
         await using var h = await SyncHarness.StartAsync(punches: []);
         var url = h.Api.Url;
 
-        await RunAsync(h.Connection(h.ApiService()), async () =>
+        await SyncHarness.RunAsync(h.Connection(h.ApiService()), async () =>
         {
             await SyncHarness.WaitUntil(() => h.Api.Heartbeats.ContainsKey(h.HeartbeatKey), "first cycle done");
             await h.StopApiAsync();
@@ -261,7 +249,7 @@ public class SyncFailureTests
     {
         await using var h = await SyncHarness.StartAsync();
 
-        await RunAsync(h.Connection(h.ApiService()), async () =>
+        await SyncHarness.RunAsync(h.Connection(h.ApiService()), async () =>
         {
             await SyncHarness.WaitUntil(() => h.Api.Heartbeats.ContainsKey(h.HeartbeatKey), "heartbeat");
             var beat = h.Api.Heartbeats[h.HeartbeatKey];

@@ -114,6 +114,8 @@ public class Program
             .ConfigureLogging(logging =>
             {
                 logging.AddConsole();
+                // Each logger category also gets its own file, logs/zkteco_<category>.log.
+                logging.AddProvider(new FileLoggerProvider(Path.Combine(AppContext.BaseDirectory, "logs")));
                 // The Windows event log exists only on Windows; elsewhere adding it throws.
                 if (OperatingSystem.IsWindows())
                 {

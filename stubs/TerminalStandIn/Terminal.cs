@@ -196,7 +196,9 @@ public sealed class Terminal : IDisposable
             switch (request.Command)
             {
                 case ZKTecoCommands.CmdDisconnect:
+                    return Ok();
                 case ZKTecoCommands.CmdEnable:
+                    Log?.Invoke($"session {session.Id} ENABLEDEVICE {(Arg(0) != 0 ? "on" : "off")}");
                     return Ok();
                 case ZKTecoCommands.CmdDevStatus:
                     // Index 2 is the user count (distinct PINs), 6 the stored punch count.
