@@ -107,6 +107,11 @@ public sealed class OfflineBufferService : IDisposable
                 original_batch_id TEXT,
                 created_at TEXT NOT NULL
             )");
+
+        // BufferLog looks a punch up here before buffering it.
+        ExecuteNonQuery(connection, @"
+            CREATE INDEX IF NOT EXISTS idx_dead_letter_punch
+            ON dead_letter_punches (device_ip, device_port, personnel_code, punch_time)");
     }
 
     private void MigrateSchema(SqliteConnection connection)
