@@ -128,6 +128,14 @@ public sealed class SyncHarness : IAsyncDisposable
         return rows;
     }
 
+    /// <summary>Runs a DeviceConnectionService for the length of a test.</summary>
+    public static async Task RunAsync(DeviceConnectionService service, Func<Task> whileRunning)
+    {
+        await service.StartAsync(CancellationToken.None);
+        try { await whileRunning(); }
+        finally { await service.StopAsync(); }
+    }
+
     /// <summary>Runs a DeviceConnection for the length of a test.</summary>
     public static async Task RunAsync(DeviceConnection connection, Func<Task> whileRunning)
     {

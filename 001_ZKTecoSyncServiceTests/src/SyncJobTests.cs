@@ -45,8 +45,7 @@ public class SyncStartTests
     {
         await using var h = await SyncHarness.StartAsync();
         var service = h.Service();
-        await service.StartAsync(CancellationToken.None);
-        try
+        await SyncHarness.RunAsync(service, async () =>
         {
             await SyncHarness.WaitUntil(() => service.GetActiveConnectionCount() == 1, "terminal online");
             await h.StopApiAsync();
@@ -54,11 +53,7 @@ public class SyncStartTests
             await service.RefreshDevicesAsync();
 
             Assert.Equal(1, service.GetActiveConnectionCount());
-        }
-        finally
-        {
-            await service.StopAsync();
-        }
+        });
     }
 
     [Fact]
@@ -68,18 +63,13 @@ public class SyncStartTests
         var pilot = h.NewTerminal("127.0.0.2");
         h.WriteDevices(SyncHarness.Device(h.Terminal), SyncHarness.Device(pilot, 2));
         var service = h.Service(pilotMode: true, pilotIps: ["127.0.0.2"]);
-        await service.StartAsync(CancellationToken.None);
-        try
+        await SyncHarness.RunAsync(service, async () =>
         {
             await SyncHarness.WaitUntil(() => h.Api.Heartbeats.ContainsKey($"127.0.0.2:{pilot.Port}"), "pilot terminal heartbeat");
             await Task.Delay(1000);
             Assert.Equal(1, service.GetActiveConnectionCount());
             Assert.False(h.Api.Heartbeats.ContainsKey(h.HeartbeatKey));
-        }
-        finally
-        {
-            await service.StopAsync();
-        }
+        });
     }
 }
 
@@ -89,20 +79,12 @@ public class SyncStartTests
 /// </summary>
 public class SyncUploadTests
 {
-    private static async Task RunAsync(SyncHarness h, Func<Task> whileRunning, int pollingSeconds = 1)
-    {
-        var service = h.Service(pollingSeconds);
-        await service.StartAsync(CancellationToken.None);
-        try { await whileRunning(); }
-        finally { await service.StopAsync(); }
-    }
-
     [Fact]
     public async Task CatchUpRead_UploadsEachStoredPunchOnce()
     {
         await using var h = await SyncHarness.StartAsync();
 
-        await RunAsync(h, async () =>
+        await SyncHarness.RunAsync(h.Service(), async () =>
         {
             await SyncHarness.WaitUntil(() => h.Api.Imported.Count == 3, "three punches imported");
             // Every cycle reads the terminal again; two more reads must add nothing.
@@ -121,12 +103,12 @@ public class SyncUploadTests
         await using var h = await SyncHarness.StartAsync();
 
         // A 60 s polling interval keeps the next full read out of the test's time.
-        await RunAsync(h, async () =>
+        await SyncHarness.RunAsync(h.Service(pollingSeconds: 60), async () =>
         {
             await SyncHarness.WaitUntil(() => h.Api.Heartbeats.ContainsKey(h.HeartbeatKey), "first cycle done");
             h.Terminal.Punch(2001, 1);
             await SyncHarness.WaitUntil(() => h.Api.Imported.Any(p => p.PersonnelCode == "2001"), "live punch imported", 15);
-        }, pollingSeconds: 60);
+        });
 
         Assert.Equal("out", h.Api.Imported.Single(p => p.PersonnelCode == "2001").PunchType);
         Assert.Equal(1, (await h.Cursors.GetOrCreateAsync("127.0.0.1", h.Terminal.Port)).TotalEvents);
@@ -137,7 +119,7 @@ public class SyncUploadTests
     {
         await using var h = await SyncHarness.StartAsync();
 
-        await RunAsync(h, () => SyncHarness.WaitUntil(() => h.Api.SyncStates.ContainsKey(1), "sync state PUT"));
+        await SyncHarness.RunAsync(h.Service(), () => SyncHarness.WaitUntil(() => h.Api.SyncStates.ContainsKey(1), "sync state PUT"));
 
         var last = SyncHarness.StoredPunches.Max(p => p.Time).ToUniversalTime();
         Assert.All(h.Rows(), r => Assert.Equal("SENT", r.Status));
@@ -152,7 +134,7 @@ public class SyncUploadTests
     {
         await using var h = await SyncHarness.StartAsync(knownCodes: ["1001"]);
 
-        await RunAsync(h, async () =>
+        await SyncHarness.RunAsync(h.Service(), async () =>
         {
             await SyncHarness.WaitUntil(() => h.DeadLetters().Count == 1 && h.Api.Imported.Count == 2, "1002 dead-lettered, 1001 imported");
             // Later reads of the terminal must not buffer and resend the refused punch.
@@ -170,7 +152,7 @@ public class SyncUploadTests
     {
         await using var h = await SyncHarness.StartAsync(knownCodes: ["9999"]);
 
-        await RunAsync(h, () => SyncHarness.WaitUntil(() => h.DeadLetters().Count == 3, "all three dead-lettered"));
+        await SyncHarness.RunAsync(h.Service(), () => SyncHarness.WaitUntil(() => h.DeadLetters().Count == 3, "all three dead-lettered"));
         await Task.Delay(1000);
 
         Assert.Empty(h.Rows());
