@@ -76,8 +76,7 @@ public class RuntimePoC : IAsyncLifetime
             events.Add(log);
             metrics.RecordEvent(log);
 
-            // Ten events is enough to get nine gaps for the latency figures, because the first
-            // event records no gap.
+            // Ten events give ten samples for the latency figures.
             if (events.Count >= 10) break;
         }
 
@@ -98,8 +97,8 @@ public class RuntimePoC : IAsyncLifetime
   CPU avg:           {metrics.AverageCpuUsage:F1}%
 ═══════════════════════════════════════════════════════");
 
-        // This "latency" is the average gap between consecutive events, not the delay from device
-        // to callback, so slow manual punches can fail this assertion.
+        // The latency is the delay from the device's punch to its arrival, whatever the gap
+        // between punches.
         Assert.True(metrics.AverageLatencyMs < 100, "Latency too high");
     }
 
@@ -610,24 +609,21 @@ PROVEN — RUNTIME: [Best threading model for production]
         private DateTime _lastEventTime;
 
         /// <summary>
-        /// Stores the time since the previous event in milliseconds, so n events give n-1 samples:
-        /// events at 0, 4000 and 9000 ms give gaps of 4000 and 5000, an average of 4500.
+        /// Stores each event's latency in milliseconds: the time from its punch to its arrival here.
+        /// The device stamps whole seconds, so a punch happened within the second after its stamp
+        /// and only the time beyond that second counts: a punch stamped 09:00:00 that arrives at
+        /// 09:00:01.250 gives 250.
         /// </summary>
         public void RecordEvent(AttendanceLog log)
         {
             var now = DateTime.UtcNow;
-            if (_eventCount > 0)
-            {
-                var gap = (now - _lastEventTime).TotalMilliseconds;
-                _latencies.Add(gap);
-            }
+            _latencies.Add(Math.Max(0, (now - log.PunchTime).TotalMilliseconds - 1000));
             _lastEventTime = now;
             _eventCount++;
         }
 
         /// <summary>
-        /// With fewer than two events there are no gaps, and the min, max and average report 0,
-        /// which passes the latency assertions.
+        /// With no events the min, max and average report 0.
         /// </summary>
         public double AverageLatencyMs => _latencies.Count > 0 ? _latencies.Average() : 0;
         public double MinLatencyMs => _latencies.Count > 0 ? _latencies.Min() : 0;

@@ -130,7 +130,7 @@ public class TEST1B_ProductionPipeline
         var swTotal = Stopwatch.StartNew();
         var swEnqueue = new Stopwatch();
 
-        var syntheticEvents = GenerateSyntheticEvents(eventCount);
+        var syntheticEvents = GenerateSyntheticEvents(eventCount, syncCutoff);
 
         if (isBurst)
         {
@@ -220,12 +220,14 @@ public class TEST1B_ProductionPipeline
         };
     }
 
-    private List<AttendanceLog> GenerateSyntheticEvents(int count)
+    private List<AttendanceLog> GenerateSyntheticEvents(int count, DateTime notBefore)
     {
         var events = new List<AttendanceLog>(count);
         // Timestamps start count minutes ago and advance one second per event, e.g. 1000 events
-        // span about 16.7 minutes ending about 983 minutes before now.
+        // span about 16.7 minutes ending about 983 minutes before now. They never start before
+        // notBefore, the consumer's sync cutoff, so none of them is filtered out.
         var baseTime = DateTime.UtcNow.AddMinutes(-count);
+        if (baseTime < notBefore) baseTime = notBefore;
         var personnelCodes = new[] { "6114", "6115", "6116", "6117", "6118" };
         var verifyModes = new[] { "fingerprint", "card", "face" };
 

@@ -88,7 +88,7 @@ namespace ZKTecoSyncService.Tests
                 sw.Stop(); ms_c1 = sw.ElapsedMilliseconds;
                 Console.WriteLine($"  [Connect_A] {(c1 ? "OK" : "FAIL")}  {ms_c1}ms  thread={Environment.CurrentManagedThreadId}({Thread.CurrentThread.GetApartmentState()})");
 
-                if (!c1) { Console.WriteLine("\nFAIL connect_a\n"); return; }
+                if (!c1) { Console.WriteLine("\nFAIL connect_a\n"); Assert.Fail("Connect_A failed"); }
 
                 // The status value is only printed for comparison with the enumerated count. It
                 // does not affect pass or fail.
@@ -130,7 +130,7 @@ namespace ZKTecoSyncService.Tests
                 sw.Stop(); ms_c2 = sw.ElapsedMilliseconds;
                 Console.WriteLine($"  [Connect_B] {(c2 ? "OK" : "FAIL")}  {ms_c2}ms  thread={Environment.CurrentManagedThreadId}({Thread.CurrentThread.GetApartmentState()})");
 
-                if (!c2) { Console.WriteLine("\nFAIL connect_b\n"); Console.WriteLine("SAME_INSTANCE_RECONNECT: FAIL"); return; }
+                if (!c2) { Console.WriteLine("\nFAIL connect_b\n"); Console.WriteLine("SAME_INSTANCE_RECONNECT: FAIL"); Assert.Fail("Connect_B failed"); }
 
                 int lc2 = 0; zkem.GetDeviceStatus(_machine, 6, ref lc2);
                 Console.WriteLine($"  [GetLogCount_B] count={lc2}");
@@ -202,7 +202,7 @@ namespace ZKTecoSyncService.Tests
                 sw.Stop(); ms_c1 = sw.ElapsedMilliseconds;
                 Console.WriteLine($"  [Connect_C] {(c1 ? "OK" : "FAIL")}  {ms_c1}ms");
 
-                if (!c1) { Console.WriteLine("\nFAIL connect_c\n"); return; }
+                if (!c1) { Console.WriteLine("\nFAIL connect_c\n"); Assert.Fail("Connect_C failed"); }
 
                 int lc1 = 0; z1.GetDeviceStatus(_machine, 6, ref lc1);
                 Console.WriteLine($"  [GetLogCount_C] count={lc1}");
@@ -249,7 +249,7 @@ namespace ZKTecoSyncService.Tests
                 sw.Stop(); ms_c2 = sw.ElapsedMilliseconds;
                 Console.WriteLine($"  [Connect_D] {(c2 ? "OK" : "FAIL")}  {ms_c2}ms");
 
-                if (!c2) { Console.WriteLine("\nFAIL connect_d\n"); Console.WriteLine("COM_RECREATE: FAIL"); return; }
+                if (!c2) { Console.WriteLine("\nFAIL connect_d\n"); Console.WriteLine("COM_RECREATE: FAIL"); Assert.Fail("Connect_D failed"); }
 
                 int lc2 = 0; z2.GetDeviceStatus(_machine, 6, ref lc2);
                 Console.WriteLine($"  [GetLogCount_D] count={lc2}");
@@ -302,9 +302,9 @@ namespace ZKTecoSyncService.Tests
             // Helper exe path
             string baseDir = AppContext.BaseDirectory;
 
-            // Climbs out of the test output folder and looks for the helper's Debug build under
-            // tools/FreshProcessTest.
-            string helperDir = Path.Combine(Directory.GetParent(Directory.GetParent(Directory.GetParent(baseDir).FullName).FullName).FullName, "ZKTecoSyncService.Tests", "tools", "FreshProcessTest", "bin", "Debug", "net10.0");
+            // Climbs the four levels out of the test output folder that BuildHelper climbs, and
+            // looks for the helper's Debug build under tools/FreshProcessTest.
+            string helperDir = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "ZKTecoSyncService.Tests", "tools", "FreshProcessTest", "bin", "Debug", "net10.0"));
             string helperDll = Path.Combine(helperDir, "FreshProcessTest.exe");
             // This is a second candidate, rooted one level up from the output folder. It is used
             // only when the first candidate path has no file.
@@ -317,14 +317,14 @@ namespace ZKTecoSyncService.Tests
                 Console.WriteLine("  Helper exe not found at: " + helperDll);
                 Console.WriteLine("  Building helper...");
                 // Builds the helper once when neither path exists, then checks again. If it is
-                // still missing, the test returns early and prints FAIL markers.
+                // still missing, the test prints FAIL markers and fails.
                 BuildHelper();
                 if (!File.Exists(helperDll))
                 {
-                    Console.WriteLine("  Still not found after build. Skipping.");
+                    Console.WriteLine("  Still not found after build.");
                     Console.WriteLine("FRESH_PROCESS_COUNT=-1");
                     Console.WriteLine("TEST5_FRESH_PROCESS=FAIL");
-                    return;
+                    Assert.Fail("Helper exe not found at: " + helperDll);
                 }
             }
 
@@ -416,13 +416,15 @@ namespace ZKTecoSyncService.Tests
                 };
 
                 using var proc = Process.Start(psi);
-                string stdout = proc.StandardOutput.ReadToEnd();
-                string stderr = proc.StandardError.ReadToEnd();
+                // Both pipes are read while the child runs, so neither can fill up and block it,
+                // and the timeout below applies to the child itself.
+                var stdout = proc.StandardOutput.ReadToEndAsync();
+                var stderr = proc.StandardError.ReadToEndAsync();
                 bool finished = proc.WaitForExit(timeoutMs);
 
                 // Kill failures are ignored because the process may already have exited.
-                if (!finished) { try { proc.Kill(); } catch { } return (-1, stdout + "\nSTDERR: " + stderr); }
-                return (proc.ExitCode, stdout);
+                if (!finished) { try { proc.Kill(); } catch { } return (-1, stdout.Result + "\nSTDERR: " + stderr.Result); }
+                return (proc.ExitCode, stdout.Result);
             }
             catch (Exception ex)
             {

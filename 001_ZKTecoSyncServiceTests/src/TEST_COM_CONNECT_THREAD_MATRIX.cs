@@ -230,34 +230,44 @@ namespace ZKTecoSyncService.Tests
                 {
                     var sameThd = new Thread(() =>
                     {
-                        r.CreateThreadId = Thread.CurrentThread.ManagedThreadId;
-                        r.CreateApartment = Thread.CurrentThread.GetApartmentState();
-                        Log($"  [THREAD] Id={r.CreateThreadId}, Apartment={r.CreateApartment} (before COM)");
-
-                        zkem = new CZKEMClass();
-                        if (_commKey > 0) zkem.SetCommPassword(_commKey);
-
-                        r.ConnectThreadId = Thread.CurrentThread.ManagedThreadId;
-                        r.ConnectApartment = Thread.CurrentThread.GetApartmentState();
-
-                        var sw = Stopwatch.StartNew();
-                        r.ConnectResult = zkem.Connect_Net(_ip, _port);
-                        sw.Stop();
-                        r.ConnectDurationMs = sw.Elapsed.TotalMilliseconds;
-                        // The device error code is read right after a false result, on the same
-                        // thread that made the call.
-                        if (!r.ConnectResult)
+                        try
                         {
-                            int lastError = -1;
-                            zkem.GetLastError(ref lastError);
-                            r.LastError = lastError;
+                            r.CreateThreadId = Thread.CurrentThread.ManagedThreadId;
+                            r.CreateApartment = Thread.CurrentThread.GetApartmentState();
+                            Log($"  [THREAD] Id={r.CreateThreadId}, Apartment={r.CreateApartment} (before COM)");
+
+                            zkem = new CZKEMClass();
+                            if (_commKey > 0) zkem.SetCommPassword(_commKey);
+
+                            r.ConnectThreadId = Thread.CurrentThread.ManagedThreadId;
+                            r.ConnectApartment = Thread.CurrentThread.GetApartmentState();
+
+                            var sw = Stopwatch.StartNew();
+                            r.ConnectResult = zkem.Connect_Net(_ip, _port);
+                            sw.Stop();
+                            r.ConnectDurationMs = sw.Elapsed.TotalMilliseconds;
+                            // The device error code is read right after a false result, on the same
+                            // thread that made the call.
+                            if (!r.ConnectResult)
+                            {
+                                int lastError = -1;
+                                zkem.GetLastError(ref lastError);
+                                r.LastError = lastError;
+                            }
+
+                            var apartmentAfter = Thread.CurrentThread.GetApartmentState();
+                            Log($"  [THREAD] Apartment after COM: {apartmentAfter}");
+                            if (r.CreateApartment != apartmentAfter)
+                            {
+                                r.ApartmentWarning = $"Apartment changed: {r.CreateApartment} → {apartmentAfter}";
+                            }
                         }
-
-                        var apartmentAfter = Thread.CurrentThread.GetApartmentState();
-                        Log($"  [THREAD] Apartment after COM: {apartmentAfter}");
-                        if (r.CreateApartment != apartmentAfter)
+                        catch (Exception ex)
                         {
-                            r.ApartmentWarning = $"Apartment changed: {r.CreateApartment} → {apartmentAfter}";
+                            // Recorded here, since an exception on this thread would end the test
+                            // process before the outer catch could see it.
+                            captured = ex;
+                            r.Exception = $"{ex.GetType().Name}: {ex.Message}";
                         }
                     });
                     // The same thread creates, connects and reads the error, so everything runs in
@@ -280,9 +290,18 @@ namespace ZKTecoSyncService.Tests
                         r.CreateApartment = Thread.CurrentThread.GetApartmentState();
                         Log($"  [CREATOR] Id={r.CreateThreadId}, Apartment={r.CreateApartment}");
 
-                        zkem = new CZKEMClass();
-                        if (_commKey > 0) zkem.SetCommPassword(_commKey);
-                        Log($"  [CREATOR] CZKEMClass created, CommKey={_commKey}");
+                        try
+                        {
+                            zkem = new CZKEMClass();
+                            if (_commKey > 0) zkem.SetCommPassword(_commKey);
+                            Log($"  [CREATOR] CZKEMClass created, CommKey={_commKey}");
+                        }
+                        catch (Exception ex)
+                        {
+                            // Recorded in the result rather than left to end the test process.
+                            captured = ex;
+                            r.Exception = $"{ex.GetType().Name}: {ex.Message}";
+                        }
                         createReady.Set();
                         // Keeps the creator thread, and so the apartment the object was created
                         // in, alive until the connector signals or 120 s pass. If it returned
@@ -313,7 +332,8 @@ namespace ZKTecoSyncService.Tests
                         catch (Exception ex)
                         {
                             captured = ex;
-                            r.Exception = $"{ex.GetType().Name}: {ex.Message}";
+                            // A failed creation keeps its own exception in the result.
+                            r.Exception ??= $"{ex.GetType().Name}: {ex.Message}";
                         }
                         sw.Stop();
 

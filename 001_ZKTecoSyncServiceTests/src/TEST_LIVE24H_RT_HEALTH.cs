@@ -144,13 +144,12 @@ namespace ZKTecoSyncService.Tests
                         }
                         metrics.LastCallbackAt = cbTime;
 
-                        personnelSet.TryAdd(enrollNumber, 0);
+                        // An enroll number already in the set is a repeat; e.g. events A, B, A, C
+                        // count one duplicate.
+                        bool repeated = !personnelSet.TryAdd(enrollNumber, 0);
                         metrics.CallbackUniquePersonnel = personnelSet.Count;
 
-                        // total counts every event and the set counts distinct enroll numbers, so
-                        // any excess means a repeat; e.g. events A, B, A give total 3 against 2
-                        // unique, counting one duplicate.
-                        if (total > personnelSet.Count)
+                        if (repeated)
                             Interlocked.Increment(ref metrics.CallbackDuplicateCount);
 
                         sw2.Stop();
@@ -185,6 +184,10 @@ namespace ZKTecoSyncService.Tests
                     // while callbacks may also be arriving.
                     var monitorTask = Task.Run(async () =>
                     {
+                        // The session never reconnects itself, so a failing ReadRTLog after a
+                        // passing one is an unexpected disconnect, and a passing one after that a
+                        // reconnect the SDK made on its own.
+                        bool readRtAlive = true;
                         while (!cts.Token.IsCancellationRequested)
                         {
                             try
@@ -205,6 +208,9 @@ namespace ZKTecoSyncService.Tests
                                 Interlocked.Increment(ref metrics.ReadRTLogTotal);
                                 if (ok) Interlocked.Increment(ref metrics.ReadRTLogSuccess);
                                 else Interlocked.Increment(ref metrics.ReadRTLogFailure);
+                                if (ok != readRtAlive)
+                                    Interlocked.Increment(ref ok ? ref metrics.SpontaneousReconnects : ref metrics.UnexpectedDisconnects);
+                                readRtAlive = ok;
                                 // Each probe is counted in Total and in exactly one of Success or
                                 // Failure, including when it throws, so Total = Success + Failure.
                                 Log($"  [RT_PROBE] ReadRTLog={ok} ({probeSw.ElapsedMilliseconds}ms)");

@@ -63,26 +63,35 @@ namespace ZKTecoSyncService.Tests
                     aptState = Thread.CurrentThread.GetApartmentState().ToString();
                     Log($"  [MTA THREAD] Id={threadId}, Apartment={aptState}");
 
-                    var sdk = new CZKEMClass();
-                    if (_commKey > 0) sdk.SetCommPassword(_commKey);
-
-                    var sw = Stopwatch.StartNew();
-                    connectResult = sdk.Connect_Net(_ip, _port);
-                    sw.Stop();
-                    elapsedMs = sw.Elapsed.TotalMilliseconds;
-
-                    if (!connectResult)
+                    try
                     {
-                        int le = -1;
-                        try { sdk.GetLastError(ref le); } catch { }
-                        nativeError = le;
+                        var sdk = new CZKEMClass();
+                        if (_commKey > 0) sdk.SetCommPassword(_commKey);
+
+                        var sw = Stopwatch.StartNew();
+                        connectResult = sdk.Connect_Net(_ip, _port);
+                        sw.Stop();
+                        elapsedMs = sw.Elapsed.TotalMilliseconds;
+
+                        if (!connectResult)
+                        {
+                            int le = -1;
+                            try { sdk.GetLastError(ref le); } catch { }
+                            nativeError = le;
+                        }
+
+                        Log($"  [MTA THREAD] Connect_Net={connectResult}, " +
+                            $"elapsed={elapsedMs:F0}ms, nativeError={nativeError}");
+                        Log($"  [MTA THREAD] Apartment after COM: {Thread.CurrentThread.GetApartmentState()}");
+
+                        try { Marshal.ReleaseComObject(sdk); } catch { }
                     }
-
-                    Log($"  [MTA THREAD] Connect_Net={connectResult}, " +
-                        $"elapsed={elapsedMs:F0}ms, nativeError={nativeError}");
-                    Log($"  [MTA THREAD] Apartment after COM: {Thread.CurrentThread.GetApartmentState()}");
-
-                    try { Marshal.ReleaseComObject(sdk); } catch { }
+                    catch (Exception ex)
+                    {
+                        // Kept for the results below; left unhandled on this thread it would end
+                        // the test process.
+                        testException = ex;
+                    }
                 });
 
                 connectThread.IsBackground = true;
