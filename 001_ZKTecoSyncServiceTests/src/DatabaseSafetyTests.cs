@@ -82,6 +82,31 @@ public class DatabaseSafetyTests
     }
 
     [Fact]
+    public void OfflineBuffer_MigratesAnOlderTableWithoutTimestampColumns()
+    {
+        string dbPath = Path.Combine(Path.GetTempPath(), $"test_safety_{Guid.NewGuid():N}.db");
+        try
+        {
+            SyncHarness.Sql(dbPath, @"
+                CREATE TABLE buffered_punches (id INTEGER PRIMARY KEY AUTOINCREMENT, device_ip TEXT NOT NULL,
+                    device_port INTEGER NOT NULL, personnel_code TEXT NOT NULL, punch_time TEXT NOT NULL,
+                    punch_type TEXT NOT NULL, created_at TEXT NOT NULL);
+                INSERT INTO buffered_punches (device_ip, device_port, personnel_code, punch_time, punch_type, created_at)
+                VALUES ('192.168.1.1', 4370, '1001', '2026-12-01T08:00:05.000Z', 'in', '2026-12-01T08:00:06.000Z')");
+
+            using var buffer = new ZKTecoSyncService.Services.OfflineBufferService(dbPath, 100);
+
+            // The row waits as pending, first seen when it was created.
+            Assert.Equal(new DateTime(2026, 12, 1, 8, 0, 6), buffer.GetOldestPendingAt());
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Delete(dbPath);
+        }
+    }
+
+    [Fact]
     [Trait("Category", "External")]
     public void MigrationGuard_OnUpdateRemoved()
     {

@@ -42,6 +42,21 @@ public class ReaderFailureTests
         Assert.True(snapshot.ComSession.IsConnected);
         Assert.Contains($"[READER_ENUMERATION_FAILURE] TRAP={snapshot.TrapId}", File.ReadAllText(log));
     }
+
+    [Fact]
+    public void EmptyRead_CountsAsAFailedRead_AndKeepsTheSession()
+    {
+        using var terminal = new Terminal(IPAddress.Loopback, 0, 0, SyncHarness.StoredPunches) { EmptyRead = true };
+        terminal.Start();
+        using var protocol = new ZKTecoProtocol("127.0.0.1", terminal.Port);
+        Assert.True(protocol.Connect());
+
+        Assert.Empty(protocol.ReadAllLogs());
+
+        Assert.StartsWith("GetLogCount>0 AND ReadGeneralLogData=TRUE AND SSR_FIRST=FALSE", protocol.LastError);
+        Assert.Equal((1, null), (protocol.ConsecutiveReadFailures, protocol.LastSuccessfulReadAt));
+        Assert.True(protocol.IsConnected);
+    }
 }
 
 /// <summary>
@@ -190,7 +205,7 @@ public class ClientCallTests
         var told = new ConcurrentQueue<string>();
         terminal.Log = told.Enqueue;
         terminal.Start();
-        await using var client = new ZKTecoClient("127.0.0.1", terminal.Port);
+        await using var client = new ZKTecoClient("127.0.0.1", terminal.Port, readTimeoutMs: 2000);
         Assert.True(await client.ConnectAsync());
 
         Assert.Equal(2, await client.GetUserCountAsync());
@@ -208,6 +223,9 @@ public class ClientCallTests
             return null;
         });
         await SyncHarness.WaitUntil(() => told.Any(l => l.Contains("REG_EVENT")), "events registered");
+        // A call made while the watch listens gets its own reply.
+        using var callCts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        Assert.Equal(ZKTecoCommands.ReplyData, (await client.SendCommandAsync(ZKTecoPacket.BuildReadRTLog(1), callCts.Token))!.Command);
         var punch = terminal.Punch(4004, 1);
 
         var received = await watch;

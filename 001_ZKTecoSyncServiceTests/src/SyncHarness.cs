@@ -19,11 +19,11 @@ public sealed class SyncHarness : IAsyncDisposable
 {
     public const string Token = "test-token";
 
-    /// <summary>Three punches in the device's local time, one of them an "out".</summary>
+    /// <summary>Three punches in the device's local time, one of them an "out", one with a work code.</summary>
     public static readonly Punch[] StoredPunches =
     [
         new(1001, new DateTime(2026, 12, 1, 8, 0, 5), 0),
-        new(1002, new DateTime(2026, 12, 1, 8, 2, 40), 0),
+        new(1002, new DateTime(2026, 12, 1, 8, 2, 40), 0, WorkCode: 7),
         new(1001, new DateTime(2026, 12, 1, 17, 1, 12), 1),
     ];
 

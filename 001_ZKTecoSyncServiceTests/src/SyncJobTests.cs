@@ -57,6 +57,24 @@ public class SyncStartTests
     }
 
     [Fact]
+    public async Task Refresh_RestartsACrashedConnection()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        // Without its cursor table the connection's start throws.
+        h.Sql("DROP TABLE device_sync_cursors");
+        var service = h.Service();
+        await SyncHarness.RunAsync(service, async () =>
+        {
+            await Task.Delay(1000);
+            new DeviceCursorService(h.DbPath).Dispose();
+
+            await service.RefreshDevicesAsync();
+
+            await SyncHarness.WaitUntil(() => service.GetActiveConnectionCount() == 1, "crashed connection restarted");
+        });
+    }
+
+    [Fact]
     public async Task PilotMode_StartsOnlyTheListedTerminals()
     {
         await using var h = await SyncHarness.StartAsync();
@@ -92,6 +110,7 @@ public class SyncUploadTests
         });
 
         Assert.Equal(SyncHarness.StoredPunches.Select(p => p.Time.ToUniversalTime()), h.Api.Imported.Select(p => p.PunchTime));
+        Assert.Equal(SyncHarness.StoredPunches.Select(p => p.WorkCode), h.Api.Imported.Select(p => p.WorkCode));
         Assert.Equal(0, h.Api.DuplicateCount);
         Assert.Equal(3, h.Rows().Count(r => r.Status == "SENT"));
         Assert.Equal(3, h.Rows().Count);
@@ -172,11 +191,21 @@ public class SyncUploadTests
         Assert.Equal(1, Assert.Single(result.RejectedRecords!).Index);
     }
 
-    /// <summary>Answers every request with the same JSON body.</summary>
-    private sealed class FixedReply(string json) : HttpMessageHandler
+    [Fact]
+    public async Task LaravelApi_RateLimitedBatch_IsTransient()
+    {
+        var api = new LaravelApiService(new HttpClient(new FixedReply("{}", HttpStatusCode.TooManyRequests)), "t", "http://api.test");
+
+        var result = await api.SendBatchLogsAsync([new AttendanceLog { PersonnelCode = "6" }]);
+
+        Assert.True(result.IsTransient);
+    }
+
+    /// <summary>Answers every request with the same status and JSON body.</summary>
+    private sealed class FixedReply(string json, HttpStatusCode status = HttpStatusCode.OK) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
+            Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
     }
 }
 

@@ -1,6 +1,7 @@
 using System.Net;
 using TerminalStandIn;
 using ZKTecoSyncService.Models;
+using ZKTecoSyncService.Protocol;
 using ZKTecoSyncService.Services;
 
 namespace ZKTecoSyncService.Tests;
@@ -61,6 +62,15 @@ public class TerminalProtocolTests : IDisposable
     }
 
     [Fact]
+    public void Packet_CutShortOfItsStatedLength_ParsesAsNull()
+    {
+        var packet = ZKTecoPacket.Build(ZKTecoPacket.CMD_READ_LOG, new byte[20]);
+
+        Assert.NotNull(ZKTecoPacket.Parse(packet));
+        Assert.Null(ZKTecoPacket.Parse(packet[..30]));
+    }
+
+    [Fact]
     public void Protocol_ReadsAllStoredPunches()
     {
         using var protocol = new ZKTecoProtocol("127.0.0.1", _terminal.Port);
@@ -89,6 +99,36 @@ public class TerminalProtocolTests : IDisposable
         Assert.Equal("out", received.Task.Result.PunchType);
         Assert.Equal(punch.Time.ToUniversalTime(), received.Task.Result.PunchTime);
         Assert.True(protocol.IsEventListenerRunning);
+    }
+
+    [Fact]
+    public void Protocol_LiveAndStoredReadsOfAPunch_AgreeOnItsType()
+    {
+        using var protocol = new ZKTecoProtocol("127.0.0.1", _terminal.Port);
+        Assert.True(protocol.Connect());
+        var received = new TaskCompletionSource<AttendanceLog>();
+        Assert.True(protocol.EnableRealTimeEvents(log => received.TrySetResult(log)));
+
+        // State 4 is an overtime check-in.
+        _terminal.Punch(2004, 4);
+        Assert.True(received.Task.Wait(5000), "no live punch reached the callback");
+        var stored = protocol.ReadAllLogs().Last();
+
+        Assert.Equal(("2004", "in"), (stored.PersonnelCode, stored.PunchType));
+        Assert.Equal(stored.PunchType, received.Task.Result.PunchType);
+    }
+
+    [Fact]
+    public void Protocol_CancelledRead_KeepsTheSession()
+    {
+        using var protocol = new ZKTecoProtocol("127.0.0.1", _terminal.Port);
+        Assert.True(protocol.Connect());
+        var batches = 0;
+
+        protocol.ReadAllLogsIncremental(_ => batches++, new CancellationToken(canceled: true));
+
+        Assert.Equal((0, "ReadAllLogs cancelled", 0), (batches, protocol.LastError, protocol.ConsecutiveReadFailures));
+        Assert.True(protocol.IsConnected);
     }
 
     [Fact]

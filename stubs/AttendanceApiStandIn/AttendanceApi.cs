@@ -11,12 +11,12 @@ namespace AttendanceApiStandIn;
 /// <summary>
 /// One punch the API imported.
 /// </summary>
-public sealed record ImportedPunch(string DeviceIp, int DevicePort, string PersonnelCode, DateTime PunchTime, string PunchType);
+public sealed record ImportedPunch(string DeviceIp, int DevicePort, string PersonnelCode, DateTime PunchTime, string PunchType, int WorkCode);
 
 /// <summary>
 /// The API as a small web app. A record is rejected when its personnel code is not known (when a
 /// list of known codes is given) or its punch time does not parse; one already held (device,
-/// personnel code, punch time, type) counts as a duplicate.
+/// personnel code, punch time, type, work code) counts as a duplicate.
 /// </summary>
 public sealed class AttendanceApi : IAsyncDisposable
 {
@@ -122,7 +122,7 @@ public sealed class AttendanceApi : IAsyncDisposable
             else
             {
                 var punch = new ImportedPunch((string?)record["device_ip"] ?? "", (int?)record["device_port"] ?? 0,
-                    code, punchTime, (string?)record["punch_type"] ?? "");
+                    code, punchTime, (string?)record["punch_type"] ?? "", (int?)record["work_code"] ?? 0);
                 lock (_imported)
                 {
                     if (_imported.Contains(punch))

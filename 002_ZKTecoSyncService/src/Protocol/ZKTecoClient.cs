@@ -224,12 +224,16 @@ public sealed class ZKTecoClient : IAsyncDisposable
         {
             ZKTecoPacketResult? evt;
             // Each wait is bounded by the read timeout. A timeout without caller cancellation
-            // keeps listening as long as the session is still marked connected.
+            // keeps listening as long as the session is still marked connected. The wait holds the
+            // lock a request holds from its write to its reply, so no other call's reply is read
+            // here; another call runs between two waits.
             using var readCts = new CancellationTokenSource(_readTimeoutMs);
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, readCts.Token);
             try
             {
-                evt = await ReceivePacketAsync(linked.Token);
+                await _writeLock.WaitAsync(linked.Token);
+                try { evt = await ReceivePacketAsync(linked.Token); }
+                finally { _writeLock.Release(); }
             }
             catch (OperationCanceledException)
             {

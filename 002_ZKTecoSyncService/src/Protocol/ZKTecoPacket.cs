@@ -113,8 +113,11 @@ public static class ZKTecoPacket
         if (!checksumOk && strictChecksum)
             return null;
 
-        // The slice trusts the header length; a length larger than raw.Length throws instead of
-        // returning null. Bytes past the stated length are dropped.
+        // A buffer shorter than its stated length (a partial read) is malformed like the cases
+        // above. Bytes past the stated length are dropped.
+        if (length > raw.Length)
+            return null;
+
         byte[] data = length > HeaderSize
             ? raw[HeaderSize..length]
             : [];

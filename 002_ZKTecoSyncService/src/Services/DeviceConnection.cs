@@ -259,35 +259,29 @@ public class DeviceConnection : IDisposable
                                 LogLevel.Warning);
                         }
 
-                        // After two failures the listener is not re-registered until the cooldown
-                        // ends, and periodic reads carry capture in the meantime. The cooldown is
-                        // only set when the count is exactly 2. Higher counts retry once the
-                        // earlier cooldown has passed.
-                        if (_consecutiveEventFailures >= 2)
+                        // After two failures the listener is not re-registered until a 15-minute
+                        // cooldown ends, and periodic reads carry capture in the meantime. Once it
+                        // has passed, the listener is registered again each cycle until that works,
+                        // which ends the cooldown.
+                        if (_consecutiveEventFailures >= 2 && DateTime.UtcNow < _eventCooldownUntil)
                         {
-                            if (DateTime.UtcNow < _eventCooldownUntil)
-                            {
-                                // During the cooldown this skips the rest of the cycle, including
-                                // reads and the heartbeat, and waits one polling interval.
-                                await Task.Delay(TimeSpan.FromSeconds(_pollingInterval), _cts.Token);
-                                continue;
-                            }
-                            if (_consecutiveEventFailures == 2)
-                            {
-                                _eventCooldownUntil = DateTime.UtcNow.AddMinutes(15);
-                                LogEvent("LIVE_LISTENER_COOLDOWN",
-                                    "Event listener on 5-minute cooldown after 2 failures — periodic read active",
-                                    LogLevel.Warning);
-                            }
-                            else
-                            {
-                                LogEvent("LIVE_LISTENER_RETRY",
-                                    $"Retrying event listener after cooldown (fail count: {_consecutiveEventFailures})",
-                                    LogLevel.Information);
-                            }
+                            // During the cooldown only the registration waits; the reads, the
+                            // watchdog and the heartbeat below still run.
+                        }
+                        else if (_consecutiveEventFailures >= 2 && _eventCooldownUntil == DateTime.MinValue)
+                        {
+                            _eventCooldownUntil = DateTime.UtcNow.AddMinutes(15);
+                            LogEvent("LIVE_LISTENER_COOLDOWN",
+                                "Event listener on 15-minute cooldown after 2 failures — periodic read active",
+                                LogLevel.Warning);
                         }
                         else
                         {
+                            if (_consecutiveEventFailures >= 2)
+                                LogEvent("LIVE_LISTENER_RETRY",
+                                    $"Retrying event listener after cooldown (fail count: {_consecutiveEventFailures})",
+                                    LogLevel.Information);
+
                             // The callback is set before registration, so a listener that dies
                             // later clears _eventsActive and the next cycle notices it.
                             _protocol.SetEventListenerStoppedCallback(() =>
@@ -316,6 +310,7 @@ public class DeviceConnection : IDisposable
                             if (_eventsActive)
                             {
                                 _consecutiveEventFailures = 0;
+                                _eventCooldownUntil = DateTime.MinValue;
                                 _state?.TransitionTo(DeviceState.Live, "events registered");
                                 LogEvent("EVENTS_ENABLED", "Real-Time events registered via RegEvent(65535)");
                             }

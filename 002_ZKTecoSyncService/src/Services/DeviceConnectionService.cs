@@ -92,9 +92,9 @@ public class DeviceConnectionService : IDisposable
 
                 // Small staggered delay to prevent simultaneous socket creation
                 var delayMs = index * 200; // 200ms between starts
-                // The staggered delay and the connection's own start both run inside this try, so
-                // a cancellation during the delay or a crash in StartAsync is only logged and
-                // never faults the stored task.
+                // The staggered delay and the connection's own start both run inside this try. A
+                // crash in StartAsync is logged and faults the stored task, so a refresh restarts
+                // the connection; a cancellation leaves the task cancelled.
                 _deviceTasks[key] = Task.Run(async () =>
                 {
                     try
@@ -108,6 +108,7 @@ public class DeviceConnectionService : IDisposable
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "[{Ip}] Connection task crashed", device.Ip);
+                        throw;
                     }
                 }, _cts.Token);
 
@@ -142,9 +143,8 @@ public class DeviceConnectionService : IDisposable
         // Check for faulted device tasks and restart them
         foreach (var key in currentKeys.Intersect(newKeys))
         {
-            // Because each device task catches its own exceptions, a task here normally completes
-            // rather than faulting; only a fault that escapes the wrapper reaches this restart
-            // path.
+            // Each device task logs a crash of its connection and rethrows it, so a crashed
+            // connection's task is faulted and restarted here.
             if (_deviceTasks.TryGetValue(key, out var task) && task.IsFaulted)
             {
                 _logger.LogWarning("[{Key}] Device task is faulted — restarting", key);
@@ -164,7 +164,7 @@ public class DeviceConnectionService : IDisposable
                 _deviceTasks[key] = Task.Run(async () =>
                 {
                     try { await conn.StartAsync(token); }
-                    catch (Exception ex) { _logger.LogError(ex, "[{Ip}] Connection task crashed", device.Ip); }
+                    catch (Exception ex) { _logger.LogError(ex, "[{Ip}] Connection task crashed", device.Ip); throw; }
                 }, token);
             }
         }
@@ -179,7 +179,7 @@ public class DeviceConnectionService : IDisposable
             _deviceTasks[key] = Task.Run(async () =>
             {
                 try { await conn.StartAsync(token); }
-                catch (Exception ex) { _logger.LogError(ex, "[{Ip}] Connection task crashed", device.Ip); }
+                catch (Exception ex) { _logger.LogError(ex, "[{Ip}] Connection task crashed", device.Ip); throw; }
             }, token);
         }
     }

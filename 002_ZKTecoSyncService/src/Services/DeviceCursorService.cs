@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using ZKTecoSyncService.Models;
 using System.Data.Common;
+using System.Globalization;
 
 namespace ZKTecoSyncService.Services;
 
@@ -141,7 +142,7 @@ public class DeviceCursorService : IDisposable
             cmd.Parameters.AddWithValue("$port", devicePort);
             // The format puts a literal Z on the value without converting it. lastSeen must
             // already be UTC, or the stored text will claim UTC for a local time.
-            cmd.Parameters.AddWithValue("$lastSeen", lastSeen.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            cmd.Parameters.AddWithValue("$lastSeen", lastSeen.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
             cmd.Parameters.AddWithValue("$hash", recordHash ?? (object)DBNull.Value);
             await cmd.ExecuteNonQueryAsync();
         }

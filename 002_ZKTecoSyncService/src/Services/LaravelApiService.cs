@@ -94,7 +94,7 @@ public class LaravelApiService
                     punch_time = log.PunchTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
                     punch_type = log.PunchType,
                     verify_mode = log.VerifyMode,
-                    work_code = new { log.WorkCode }
+                    work_code = log.WorkCode
                 }).ToList()
             };
 
@@ -106,9 +106,9 @@ public class LaravelApiService
                 
                 // Differentiate transient vs permanent failures
                 var httpStatus = (int)response.StatusCode;
-                // The 503 check is already covered by >= 500. Other 4xx codes count as permanent,
-                // so a retry would get the same answer.
-                var isTransient = httpStatus >= 500 || httpStatus == 408 || httpStatus == 503;
+                // The 503 check is already covered by >= 500. A timeout (408) or rate limit (429)
+                // passes; other 4xx codes count as permanent, so a retry would get the same answer.
+                var isTransient = httpStatus >= 500 || httpStatus == 408 || httpStatus == 429 || httpStatus == 503;
                 Console.WriteLine($"Batch HTTP error {httpStatus}: {errorContent} (transient={isTransient})");
                 
                 return new SyncResult

@@ -124,12 +124,12 @@ public sealed class OfflineBufferService : IDisposable
             ["raw_payload"] = "TEXT",
             ["status"] = "TEXT NOT NULL DEFAULT 'PENDING'",
             ["attempt_count"] = "INTEGER DEFAULT 0",
-            ["first_seen_at"] = "TEXT NOT NULL",
+            ["first_seen_at"] = "TEXT NOT NULL DEFAULT ''",
             ["last_attempt_at"] = "TEXT",
             ["sent_at"] = "TEXT",
             ["last_error"] = "TEXT",
             ["batch_id"] = "TEXT",
-            ["updated_at"] = "TEXT NOT NULL",
+            ["updated_at"] = "TEXT NOT NULL DEFAULT ''",
             ["priority"] = "INTEGER DEFAULT 0"
         };
 
@@ -148,6 +148,10 @@ public sealed class OfflineBufferService : IDisposable
                 continue;
 
             ExecuteNonQuery(connection, $"ALTER TABLE buffered_punches ADD COLUMN {column} {type}");
+            // SQLite adds a NOT NULL column only with a default; rows from before a timestamp
+            // column then take their creation time.
+            if (column is "first_seen_at" or "updated_at")
+                ExecuteNonQuery(connection, $"UPDATE buffered_punches SET {column} = created_at");
             _logger?.LogInformation("[Buffer] Added missing column: {Column}", column);
         }
 
@@ -179,7 +183,7 @@ public sealed class OfflineBufferService : IDisposable
             // A punch already in dead letter is not buffered again, so a full read of the device
             // does not resend a record the server has refused. Punch times are stored as ISO 8601
             // UTC for consistent comparison with DB timestamps.
-            var punchTimeUtc = log.PunchTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var punchTimeUtc = log.PunchTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             using (var deadCmd = connection.CreateCommand())
             {
                 deadCmd.Transaction = transaction;
@@ -228,7 +232,7 @@ public sealed class OfflineBufferService : IDisposable
                 }
             }
 
-            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             using var cmd = connection.CreateCommand();
             cmd.Transaction = transaction;
             cmd.CommandText = @"
@@ -289,8 +293,8 @@ public sealed class OfflineBufferService : IDisposable
                 }
             }
 
-            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-            var punchTimeUtc = log.PunchTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+            var punchTimeUtc = log.PunchTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
                 INSERT OR IGNORE INTO buffered_punches
@@ -476,7 +480,7 @@ public sealed class OfflineBufferService : IDisposable
         try
         {
             using var connection = OpenConnection();
-            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             var totalRows = 0;
 
             // Ids go in chunks of 100 so each statement carries at most 101 parameters.
@@ -807,7 +811,7 @@ public sealed class OfflineBufferService : IDisposable
 
                     foreach (var row in rows)
                     {
-                        var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
                         using var insertCmd = connection.CreateCommand();
                         insertCmd.Transaction = transaction;
                         insertCmd.CommandText = @"

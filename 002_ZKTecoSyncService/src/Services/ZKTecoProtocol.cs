@@ -274,10 +274,17 @@ public partial class ZKTecoProtocol : IDisposable
 
             var totalRead = 0;
             Exception? readException = null;
+            var enumerationFailed = false;
             var readComplete = new ManualResetEventSlim(false);
             // Taken before the read thread starts, so SessionAgeMs in the snapshot measures time
             // since this read began, not since Connect.
             var sessionStarted = DateTime.UtcNow;
+            // The read thread keeps to this session's object, and its token is cancelled once the
+            // caller gives up on the read, so it hands on no batch and touches no newer session
+            // after the lock is released.
+            var zkem = _zkem;
+            using var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var readToken = readCts.Token;
 
             // Execute everything on STA thread
             var readThread = new Thread(() =>
@@ -289,12 +296,12 @@ public partial class ZKTecoProtocol : IDisposable
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     // Every SDK call in this delegate runs on the new STA thread while the caller
                     // holds _sessionLock, so no other session call can interleave.
-                    var readStatus = _zkem.ReadGeneralLogData(_machineNumber);
+                    var readStatus = zkem.ReadGeneralLogData(_machineNumber);
                     sw.Stop();
 
                     // -999 marks that GetLastError did not overwrite the value.
                     var readGetLastError = -999;
-                    _zkem.GetLastError(ref readGetLastError);
+                    zkem.GetLastError(ref readGetLastError);
 
                     // Carrega o primeiro registro do buffer de leitura
                     var firstRecordSw = System.Diagnostics.Stopwatch.StartNew();
@@ -304,20 +311,20 @@ public partial class ZKTecoProtocol : IDisposable
                     var second = 0; var workCode = 0;
                     // When readStatus is false the first SSR call is skipped and isReadGL stays
                     // false; the loop below then tries SSR itself.
-                    var isReadGL = readStatus && _zkem.SSR_GetGeneralLogData(
+                    var isReadGL = readStatus && zkem.SSR_GetGeneralLogData(
                         _machineNumber, out enrollNumber, out verifyMode, out inOutMode,
                         out year, out month, out day, out hour, out minute, out second, ref workCode);
                     firstRecordSw.Stop();
 
                     var getLastError = -999;
-                    _zkem.GetLastError(ref getLastError);
+                    zkem.GetLastError(ref getLastError);
 
                     // CASO CRÍTICO: readStatus=true mas SSR=false → reader falhou em carregar dados
                     if (readStatus && !isReadGL)
                     {
                         var deviceLogCount = 0;
                         // Status index 6 is the log count, as GetLogCount also uses it.
-                        _zkem.GetDeviceStatus(_machineNumber, 6, ref deviceLogCount);
+                        zkem.GetDeviceStatus(_machineNumber, 6, ref deviceLogCount);
 
                         // Se há logs no dispositivo, registrar falha crítica
                         if (deviceLogCount > 0)
@@ -330,7 +337,7 @@ public partial class ZKTecoProtocol : IDisposable
                             var apartmentState = Thread.CurrentThread.GetApartmentState().ToString();
                             // Combines the possibly overridden GetHashCode with the identity hash
                             // so two RCWs can be told apart in logs.
-                            var comInstanceId = $"COM_{_zkem.GetHashCode()}(0x{System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(_zkem):X8})";
+                            var comInstanceId = $"COM_{zkem.GetHashCode()}(0x{System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(zkem):X8})";
 
                             // Captura dados ricos do dispositivo
                             var firmware = ""; var mac = ""; var platform = ""; var serial = "";
@@ -339,11 +346,11 @@ public partial class ZKTecoProtocol : IDisposable
                             // instead of aborting the snapshot.
                             try
                             {
-                                _zkem.GetFirmwareVersion(_machineNumber, ref firmware);
-                                _zkem.GetDeviceMAC(_machineNumber, ref mac);
-                                _zkem.GetPlatform(_machineNumber, ref platform);
-                                _zkem.GetSerialNumber(_machineNumber, out serial);
-                                _zkem.GetDeviceStatus(_machineNumber, 2, ref userCount); // USER_CNT
+                                zkem.GetFirmwareVersion(_machineNumber, ref firmware);
+                                zkem.GetDeviceMAC(_machineNumber, ref mac);
+                                zkem.GetPlatform(_machineNumber, ref platform);
+                                zkem.GetSerialNumber(_machineNumber, out serial);
+                                zkem.GetDeviceStatus(_machineNumber, 2, ref userCount); // USER_CNT
                             }
                             catch { /* Best-effort device info */ }
 
@@ -375,7 +382,7 @@ public partial class ZKTecoProtocol : IDisposable
                                 ComSession = new SnapshotComSession
                                 {
                                     ComInstanceId = comInstanceId,
-                                    ComHashCode = System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(_zkem),
+                                    ComHashCode = System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(zkem),
                                     ThreadId = threadId,
                                     ApartmentState = apartmentState,
                                     SessionAgeMs = (long)(snapNow - sessionStarted).TotalMilliseconds,
@@ -441,6 +448,7 @@ public partial class ZKTecoProtocol : IDisposable
                             LastErrorAt = snapNow;
 
                             // Retorna 0 (não conseguiu ler, mas não é erro de conexão)
+                            enumerationFailed = true;
                             return;
                         }
                     }
@@ -450,7 +458,7 @@ public partial class ZKTecoProtocol : IDisposable
                     while (true)
                     {
                         // O primeiro registro já foi carregado pela chamada SSR acima
-                        if ((!isReadGL || firstConsumed) && !_zkem.SSR_GetGeneralLogData(_machineNumber,
+                        if ((!isReadGL || firstConsumed) && !zkem.SSR_GetGeneralLogData(_machineNumber,
                             out enrollNumber, out verifyMode, out inOutMode,
                             out year, out month, out day, out hour, out minute, out second, ref workCode))
                         {
@@ -461,7 +469,7 @@ public partial class ZKTecoProtocol : IDisposable
 
                         // Checked after each record is loaded, so cancellation can drop the
                         // current record and the unsent partial batch.
-                        ct.ThrowIfCancellationRequested();
+                        readToken.ThrowIfCancellationRequested();
 
                         var normalizedTime = _deviceTimeNormalizer.NormalizeToUtc(
                             year, month, day, hour, minute, second);
@@ -472,7 +480,7 @@ public partial class ZKTecoProtocol : IDisposable
                             DevicePort = _port,
                             PersonnelCode = enrollNumber?.Trim() ?? string.Empty,
                             PunchTime = normalizedTime,
-                            PunchType = inOutMode == 0 ? "in" : "out",
+                            PunchType = inOutMode == 1 ? "out" : "in",
                             VerifyMode = MapVerifyMode(verifyMode),
                             WorkCode = workCode,
                         });
@@ -491,6 +499,7 @@ public partial class ZKTecoProtocol : IDisposable
                     }
 
                     // Envia batch final parcial
+                    readToken.ThrowIfCancellationRequested();
                     if (allRecords.Count > 0)
                     {
                         onBatch(allRecords);
@@ -511,7 +520,11 @@ public partial class ZKTecoProtocol : IDisposable
             readThread.IsBackground = true;
             readThread.Start();
 
-            // Wait for completion with 5s polling, supporting cancellation
+            // Wait for completion with 5s polling, supporting cancellation. Each batch handed on
+            // starts the read timeout (with the 2 s margin of the other calls) again, so only a
+            // read that stalls times out.
+            var deadline = DateTime.UtcNow.AddMilliseconds(_readTimeoutMs + 2000);
+            var readAtDeadline = 0;
             try
             {
                 // Cancellation is polled only every 5 s, so a cancel can take up to that long to
@@ -519,12 +532,23 @@ public partial class ZKTecoProtocol : IDisposable
                 while (!readComplete.Wait(5000))
                 {
                     ct.ThrowIfCancellationRequested();
+                    if (totalRead != readAtDeadline)
+                        (readAtDeadline, deadline) = (totalRead, DateTime.UtcNow.AddMilliseconds(_readTimeoutMs + 2000));
+                    else if (DateTime.UtcNow > deadline)
+                    {
+                        readCts.Cancel();
+                        readException = new TimeoutException($"ReadAllLogs timeout ({_readTimeoutMs}ms)");
+                        break;
+                    }
                 }
+                // A cancellation that the read thread saw first ends the read the same way.
+                if (readException is OperationCanceledException) ct.ThrowIfCancellationRequested();
             }
             catch (OperationCanceledException)
             {
-                // The read thread is left running after cancellation and may still call onBatch
-                // and touch _zkem after the lock is released.
+                // The read thread stops at its next record; waiting for it keeps a batch it is
+                // still handing on inside the lock.
+                readComplete.Wait(_readTimeoutMs + 2000);
                 LastError = "ReadAllLogs cancelled";
                 LastErrorAt = DateTime.UtcNow;
                 // totalRead is written by the read thread without synchronization, so the value
@@ -543,8 +567,14 @@ public partial class ZKTecoProtocol : IDisposable
                 return totalRead;
             }
 
-            // Also reached after the enumeration-failure snapshot path, which clears the LastError
-            // set there.
+            // The enumeration failure keeps its signature in LastError and counts as a failed read;
+            // the session stays.
+            if (enumerationFailed)
+            {
+                ConsecutiveReadFailures++;
+                return totalRead;
+            }
+
             LastSuccessfulReadAt = DateTime.UtcNow;
             ConsecutiveReadFailures = 0;
             LastError = null;
