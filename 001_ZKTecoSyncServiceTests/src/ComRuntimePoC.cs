@@ -842,7 +842,7 @@ public class ComRuntimePoC : IAsyncLifetime
                 var callbackTime = DateTime.UtcNow;
 
                 sw.Stop();
-                callbackDurations.Add(sw.Elapsed.TotalMilliseconds);
+                lock (callbackDurations) callbackDurations.Add(sw.Elapsed.TotalMilliseconds);
             });
 
             Assert.True(eventsRegistered);
@@ -851,22 +851,26 @@ public class ComRuntimePoC : IAsyncLifetime
             // Sleeps the whole 60 seconds regardless of punches, so every callback in that window
             // is measured, not just the first.
             Thread.Sleep(60000);
+            // Punches can still arrive while the report is built, so it works on a copy taken
+            // under the callback's lock.
+            List<double> durations;
+            lock (callbackDurations) durations = callbackDurations.ToList();
 
             // With no punches the list is empty, and Min, Max and Average would throw, so the
             // report is skipped.
-            if (callbackDurations.Count > 0)
+            if (durations.Count > 0)
             {
                 Console.WriteLine($@"
 ═══════════════════════════════════════════════════════
   TEST K RESULTS: Callback Duration
 ═══════════════════════════════════════════════════════
-  Callbacks measured:  {callbackDurations.Count}
-  Min duration:        {callbackDurations.Min():F2}ms
-  Max duration:        {callbackDurations.Max():F2}ms
-  Avg duration:        {callbackDurations.Average():F2}ms
+  Callbacks measured:  {durations.Count}
+  Min duration:        {durations.Min():F2}ms
+  Max duration:        {durations.Max():F2}ms
+  Avg duration:        {durations.Average():F2}ms
 
   TARGET: < 10ms
-  RESULT: {(callbackDurations.Average() < 10 ? "MET ✅" : "NOT MET ❌")}
+  RESULT: {(durations.Average() < 10 ? "MET ✅" : "NOT MET ❌")}
 
   FINDING:
   Production callback is non-blocking based on measured duration.

@@ -72,6 +72,8 @@ public class DatabaseSafetyTests
             // Cleanup failures are swallowed so a locked file cannot mask the test's own result.
             try
             {
+                // Pooled connections would keep the file open and its delete failing.
+                SqliteConnection.ClearAllPools();
                 if (File.Exists(dbPath))
                     File.Delete(dbPath);
             }

@@ -26,6 +26,8 @@ namespace ZKTecoSyncService.Tests
         {
             try
             {
+                // Pooled connections would keep the file open and its delete failing.
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 if (File.Exists(_testDb)) File.Delete(_testDb);
                 // SQLite in WAL mode leaves -wal and -shm files next to the database, so they are
                 // removed as well.

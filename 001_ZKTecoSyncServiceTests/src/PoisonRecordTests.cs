@@ -29,6 +29,8 @@ public class PoisonRecordTests : IDisposable
         // Each cleanup step is guarded on its own, so a failing Dispose still lets the file be
         // deleted and cleanup never hides a test result.
         try { _buffer.Dispose(); } catch { }
+        // Pooled connections would keep the file open and its delete failing.
+        SqliteConnection.ClearAllPools();
         try { if (File.Exists(_testDb)) File.Delete(_testDb); } catch { }
     }
 

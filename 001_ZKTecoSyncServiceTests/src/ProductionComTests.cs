@@ -219,7 +219,9 @@ public class ProductionComTests
                 System.Threading.Thread.Sleep(1000);
             }
             // A fresh instance is created even when the first connect failed, so J2 still measures
-            // whether a new connection object can reach the device.
+            // whether a new connection object can reach the device; an unconnected first instance
+            // is released first.
+            if (sdk2 != null) { try { Marshal.ReleaseComObject(sdk2); } catch { } }
             sdk2 = new zkemkeeper.CZKEMClass();
             if (_commKey > 0) sdk2.SetCommPassword(_commKey);
             c2 = sdk2.Connect_Net(_ip, _port);

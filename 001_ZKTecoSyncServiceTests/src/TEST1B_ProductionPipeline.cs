@@ -72,8 +72,9 @@ public class TEST1B_ProductionPipeline
         });
 
         // Every scenario opens the same database path, so buffered rows accumulate across
-        // scenarios within one test run.
+        // scenarios within one test run; a scenario's persisted count is what it adds.
         var bufferService = new OfflineBufferService(_dbPath, 100000, (ILogger<OfflineBufferService>?)null);
+        int persistedBefore = bufferService.GetPendingCount() + bufferService.GetSentCount();
         var syncCutoff = new DateTime(2026, 7, 23, 0, 0, 0, DateTimeKind.Utc);
 
         int tryWriteAccepted = 0;
@@ -194,7 +195,7 @@ public class TEST1B_ProductionPipeline
         swTotal.Stop();
 
         // Measure persisted count
-        int persistedCount = bufferService.GetPendingCount() + bufferService.GetSentCount();
+        int persistedCount = bufferService.GetPendingCount() + bufferService.GetSentCount() - persistedBefore;
 
         return new PipelineScenarioResult
         {

@@ -217,6 +217,9 @@ public class TEST1_RealtimeEventReliability
             // The stopwatch is stopped before analysis, so DurationMs covers only the wait, not
             // the time spent writing the reports.
             sw.Stop();
+            // Callbacks stay registered until Dispose, so the analysis works on a copy taken under
+            // the callback's lock.
+            lock (events) events = events.ToList();
 
             // Analyze
             var result = AnalyzeControlled(env, events, sw, expectedEvents);
@@ -302,6 +305,7 @@ public class TEST1_RealtimeEventReliability
                 Thread.Sleep(1000);
             }
             sw.Stop();
+            lock (events) events = events.ToList();
 
             // Analyze
             var result = AnalyzePassive(env, events, sw);

@@ -263,12 +263,11 @@ public class TEST2_ReaderFailureDiagnostic
             Console.WriteLine($"  After: GetLogCount={countAfter}, Read={readAfter}, SSR={ssrAfter}");
 
             string interp;
-            // Both labels that mean the device is in the bad state need a baseline of 0. The
-            // fallback NO_RECORDS is reached only when ssrBefore is 0 and ssrAfter is negative,
-            // which EnumerateSSR never returns, so in practice that branch does not occur.
+            // Both labels that mean the device is in the bad state need a baseline of 0. A device
+            // that reports no records and enumerates none falls through to NO_RECORDS.
             if (ssrBefore == 0 && ssrAfter > 0)
                 interp = "REGEVENT_FIXES: reader restored";
-            else if (ssrBefore == 0 && ssrAfter == 0)
+            else if (ssrBefore == 0 && ssrAfter == 0 && countBefore > 0)
                 interp = "REGEVENT_NO_EFFECT: reader still broken";
             else if (ssrBefore > 0)
                 interp = "HEALTHY_DEVICE: not in bad state";
@@ -709,7 +708,7 @@ public class TEST2_ReaderFailureDiagnostic
             var readAfter = zkem.ReadGeneralLogData(_machine);
             var ssrAfter = readAfter ? EnumerateSSR(zkem, _machine) : 0;
             Console.WriteLine($"  Before: SSR={ssrBase}, RegEvent={regRes}, After: SSR={ssrAfter}");
-            string interp3 = (ssrBase == 0 && ssrAfter > 0) ? "REGEVENT_FIXES" : "REGEVENT_NO_EFFECT";
+            string interp3 = (ssrBase == 0 && ssrAfter > 0) ? "REGEVENT_FIXES" : ssrBase > 0 ? "HEALTHY_DEVICE" : "REGEVENT_NO_EFFECT";
             Console.WriteLine($"  Interpretation: {interp3}");
             results.Add($"T3: Before={ssrBase} Reg={regRes} After={ssrAfter} interp={interp3}");
 

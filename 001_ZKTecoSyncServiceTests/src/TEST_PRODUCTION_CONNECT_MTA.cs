@@ -138,7 +138,8 @@ namespace ZKTecoSyncService.Tests
             Log("║  Uses non-routable IP to force failure             ║");
             Log("╚══════════════════════════════════════════════════════╝");
 
-            var protocol = new Services.ZKTecoProtocol("192.0.2.1", 4370, 0, 1, 5000, 10000, null, null);
+            // Disposed however the assertions below end.
+            using var protocol = new Services.ZKTecoProtocol("192.0.2.1", 4370, 0, 1, 5000, 10000, null, null);
 
             var sw = Stopwatch.StartNew();
             bool result = protocol.Connect();

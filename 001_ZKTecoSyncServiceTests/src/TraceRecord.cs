@@ -49,12 +49,14 @@ public class TraceRecord
                        attempt_count, first_seen_at, last_attempt_at, sent_at,
                        last_error, batch_id, created_at, updated_at
                 FROM buffered_punches
-                WHERE device_ip = $ip
+                WHERE device_ip = $ip AND punch_time < $until
                 ORDER BY punch_time DESC
                 LIMIT 20";
         // Parameter binding keeps the IP out of the SQL text; the device filter has to match the
         // hard-coded value in the header.
         cmd.Parameters.AddWithValue("$ip", "172.20.30.220");
+        // Rows after the target's day are left out, so later punches cannot push it past the limit.
+        cmd.Parameters.AddWithValue("$until", "2026-09-17");
 
         using var reader = cmd.ExecuteReader();
         var count = 0;
@@ -65,9 +67,8 @@ public class TraceRecord
         Console.WriteLine($"{"ID",-8} {"Personnel",-12} {"PunchTime",-22} {"Status",-10} {"Priority",-8} {"Attempts",-8}");
         Console.WriteLine("─────────────────────────────────────────────────────────────────");
 
-        // Only the 20 newest punches for the device are read (LIMIT 20, newest first), so if more
-        // than 20 later punches exist, the target is reported as not found even though it is in
-        // the table.
+        // The 20 newest punches for the device up to the target's day are read (LIMIT 20, newest
+        // first).
         while (reader.Read())
         {
             count++;
@@ -80,10 +81,8 @@ public class TraceRecord
             var priority = reader.GetInt32(9);
             var attempts = reader.GetInt32(10);
 
-            // Matches on the text "23:35" anywhere in punch_time, so any punch by 97355 at that
-            // time on another date, or a time string that happens to contain those digits, is also
-            // flagged as the target.
-            var isTarget = personnel == "97355" && punchTime.Contains("23:35");
+            // Matches the target's date at the start of punch_time and the text "23:35" in it.
+            var isTarget = personnel == "97355" && punchTime.StartsWith("2026-09-16") && punchTime.Contains("23:35");
             var marker = isTarget ? " <<< TARGET" : "";
 
             Console.WriteLine($"{id,-8} {personnel,-12} {punchTime,-22} {status,-10} {priority,-8} {attempts,-8}{marker}");
@@ -124,10 +123,11 @@ public class TraceRecord
                 SELECT id, device_ip, personnel_code, punch_time,
                        rejection_reason, created_at
                 FROM dead_letter_punches
-                WHERE device_ip = $ip
+                WHERE device_ip = $ip AND punch_time < $until
                 ORDER BY punch_time DESC
                 LIMIT 10";
         dlqCmd.Parameters.AddWithValue("$ip", "172.20.30.220");
+        dlqCmd.Parameters.AddWithValue("$until", "2026-09-17");
 
         // Opened while the first reader is still in scope; both readers share one connection,
         // which SQLite allows for sequential reads.
@@ -135,14 +135,14 @@ public class TraceRecord
         var dlqCount = 0;
         var dlqFound = false;
 
-        // Same limit problem as step 1: only the 10 newest rejected rows are scanned.
+        // As in step 1: the 10 newest rejected rows up to the target's day are scanned.
         while (dlqReader.Read())
         {
             dlqCount++;
             var personnel = dlqReader.GetString(2);
             var punchTime = dlqReader.GetString(3);
 
-            if (personnel == "97355" && punchTime.Contains("23:35"))
+            if (personnel == "97355" && punchTime.StartsWith("2026-09-16") && punchTime.Contains("23:35"))
             {
                 dlqFound = true;
                 Console.WriteLine($"[FOUND IN DEAD LETTER QUEUE]");
