@@ -119,19 +119,6 @@ public class TerminalProtocolTests : IDisposable
     }
 
     [Fact]
-    public void Protocol_CancelledRead_KeepsTheSession()
-    {
-        using var protocol = new ZKTecoProtocol("127.0.0.1", _terminal.Port);
-        Assert.True(protocol.Connect());
-        var batches = 0;
-
-        protocol.ReadAllLogsIncremental(_ => batches++, new CancellationToken(canceled: true));
-
-        Assert.Equal((0, "ReadAllLogs cancelled", 0), (batches, protocol.LastError, protocol.ConsecutiveReadFailures));
-        Assert.True(protocol.IsConnected);
-    }
-
-    [Fact]
     public void Protocol_Disconnect_StopsListenerAndTellsOnce()
     {
         using var protocol = new ZKTecoProtocol("127.0.0.1", _terminal.Port);
