@@ -606,7 +606,6 @@ PROVEN — RUNTIME: [Best threading model for production]
         private readonly List<double> _latencies = new();
         private readonly Stopwatch _overallSw = Stopwatch.StartNew();
         private int _eventCount;
-        private DateTime _lastEventTime;
 
         /// <summary>
         /// Stores each event's latency in milliseconds: the time from its punch to its arrival here.
@@ -616,9 +615,7 @@ PROVEN — RUNTIME: [Best threading model for production]
         /// </summary>
         public void RecordEvent(AttendanceLog log)
         {
-            var now = DateTime.UtcNow;
-            _latencies.Add(Math.Max(0, (now - log.PunchTime).TotalMilliseconds - 1000));
-            _lastEventTime = now;
+            _latencies.Add(Math.Max(0, (DateTime.UtcNow - log.PunchTime).TotalMilliseconds - 1000));
             _eventCount++;
         }
 
