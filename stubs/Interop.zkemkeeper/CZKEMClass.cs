@@ -1,7 +1,7 @@
 // STAND-IN for the terminal vendor's COM SDK (the Interop.zkemkeeper assembly and its CZKEMClass),
 // which can't be had off Windows. It carries only the members that the service and its tests call,
 // and does their work for real: it talks to a terminal at ip:port over TCP in the service's own
-// packet format (see 002_ZKTecoSyncService/src/Protocol/ZKTecoPacket.cs and ZKTecoCommands.cs),
+// packet format (see ZKTecoSyncService/Protocol/ZKTecoPacket.cs and ZKTecoCommands.cs),
 // keeps the records of a read for SSR_GetGeneralLogData, and raises OnAttTransactionEx for every
 // live punch the terminal pushes after RegEvent.
 using System.Buffers.Binary;
