@@ -167,7 +167,7 @@ public class Program
                 return;
             }
             Console.WriteLine($"OK ({sw.ElapsedMilliseconds}ms)");
-            Console.WriteLine($"  Session established");
+            Console.WriteLine("  Session established");
 
             // Serial Number
             Console.Write("[2/6] GetSerialNumber...    ");

@@ -2,7 +2,7 @@ namespace ZKTecoSyncService.Models;
 
 /// <summary>
 /// Device connection state machine.
-/// Encapsulates transitions from Disconnected -> Authenticating -> LogRead -> EventsEnabled -> Live.
+/// Encapsulates transitions from Disconnected -> Connecting -> CatchingUp -> Live.
 /// Prevents the scattered null/flag checks throughout the polling loop.
 /// </summary>
 public class DeviceStateMachine

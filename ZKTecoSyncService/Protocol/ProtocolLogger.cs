@@ -94,7 +94,7 @@ public sealed class ProtocolLogger : IDisposable
     private static string ParseHeader(byte[] packet)
     {
         // Packets shorter than 16 bytes are not parsed.
-        if (packet.Length < 16) return "INVALID_PACKET";
+        if (packet.Length < ZKTecoPacket.HeaderSize) return "INVALID_PACKET";
         var result = ZKTecoPacket.Parse(packet, true);
         if (result is null) return "CHECKSUM_MISMATCH";
         return $"Cmd={result.Command} Reply={result.ReplyId} Session={result.SessionId} DataLen={result.Data.Length}";

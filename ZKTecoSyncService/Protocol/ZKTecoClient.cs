@@ -16,8 +16,7 @@ public sealed class ZKTecoClient : IAsyncDisposable
 
     private TcpClient? _tcp;
     private NetworkStream? _stream;
-    private readonly SemaphoreSlim _writeLock = new(1, 1);
-    private readonly object _readLock = new();
+    private readonly SemaphoreSlim _requestLock = new(1, 1);
     private uint _sessionId;
     private uint _replyId;
     private bool _connected;
@@ -84,7 +83,7 @@ public sealed class ZKTecoClient : IAsyncDisposable
             // half-open socket is closed.
             if (response is null || response.Command == CmdAckError)
             {
-                LastError = response is null ? "No response to CONNECT" : $"CONNECT rejected";
+                LastError = response is null ? "No response to CONNECT" : "CONNECT rejected";
                 LastErrorAt = DateTime.UtcNow;
                 ConsecutiveConnectionFailures++;
                 await DisconnectInternalAsync();
@@ -231,9 +230,9 @@ public sealed class ZKTecoClient : IAsyncDisposable
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, readCts.Token);
             try
             {
-                await _writeLock.WaitAsync(linked.Token);
+                await _requestLock.WaitAsync(linked.Token);
                 try { evt = await ReceivePacketAsync(linked.Token); }
-                finally { _writeLock.Release(); }
+                finally { _requestLock.Release(); }
             }
             catch (OperationCanceledException)
             {
@@ -390,7 +389,7 @@ public sealed class ZKTecoClient : IAsyncDisposable
 
         // The lock is held across both the write and the matching read, so each reply is paired
         // with the request that caused it. Another caller's request cannot slip in between.
-        await _writeLock.WaitAsync(ct);
+        await _requestLock.WaitAsync(ct);
         try
         {
             _replyId++;
@@ -400,12 +399,11 @@ public sealed class ZKTecoClient : IAsyncDisposable
             BinaryPrimitives.WriteUInt32LittleEndian(packet.AsSpan(12), _replyId);
             _logger?.LogSend(_ip, _port, packet);
             await _stream.WriteAsync(packet, ct);
-            var resp = await ReceivePacketAsync(ct);
-            return resp;
+            return await ReceivePacketAsync(ct);
         }
         finally
         {
-            _writeLock.Release();
+            _requestLock.Release();
         }
     }
 
@@ -586,7 +584,7 @@ public sealed class ZKTecoClient : IAsyncDisposable
         // The socket is released before the lock is disposed, so teardown does not depend on the
         // lock.
         await DisconnectInternalAsync();
-        _writeLock.Dispose();
+        _requestLock.Dispose();
         GC.SuppressFinalize(this);
     }
 }

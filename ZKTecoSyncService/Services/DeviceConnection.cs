@@ -28,7 +28,6 @@ public class DeviceConnection : IDisposable
     private readonly int _readTimeoutMs;
     private readonly int _watchdogReadStaleMinutes;
     private readonly int _autoRestartThreshold;
-    private const int LogCountTolerance = 0;
     private readonly DateTime _syncCutoff;
 
     private ZKTecoProtocol? _protocol;
@@ -37,7 +36,6 @@ public class DeviceConnection : IDisposable
     private int _retryCount;
     private DateTime? _lastSentMaxPunch;
     private DeviceStateMachine? _state;
-    private long _consecutiveParseFailures;
     private int _totalDroppedCapacityFull;
     /// <summary>
     /// The primary live queue holds 10000 events and the overflow queue holds 1000. Writers use
@@ -506,12 +504,12 @@ public class DeviceConnection : IDisposable
                             info.DeviceState = _state?.CurrentState.ToString();
                             info.ParseFailureCount = _protocol?.ParseFailureCount ?? 0;
                             if (info.LogCount.HasValue && info.LogCount > 150_000)
-                                LogEvent("HIGH_LOG_COUNT", $"Device log count high: {info.LogCount} records — investigate capacity", Microsoft.Extensions.Logging.LogLevel.Warning);
+                                LogEvent("HIGH_LOG_COUNT", $"Device log count high: {info.LogCount} records — investigate capacity", LogLevel.Warning);
                             var oldestPending = _bufferService.GetOldestPendingAt();
                             if (oldestPending.HasValue && (DateTime.UtcNow - oldestPending.Value).TotalMinutes > 30)
                                 LogEvent("BUFFER_STALE",
                                     $"Oldest buffered record is {(DateTime.UtcNow - oldestPending.Value).TotalMinutes:F0} minutes old ({oldestPending.Value:O}) — records stuck in queue, possible backend issue",
-                                    Microsoft.Extensions.Logging.LogLevel.Warning);
+                                    LogLevel.Warning);
                             info.LastSuccessfulReadAt = _lastSuccessfulReadAt?.ToString("yyyy-MM-dd HH:mm:ss");
                             info.LastSuccessfulReadPunchTime = _lastSuccessfulReadPunchTime?.ToString("yyyy-MM-dd HH:mm:ss");
                             info.ReadSuccessCount = _readSuccessCount;

@@ -14,7 +14,7 @@ public sealed class OfflineBufferService : IDisposable
 {
     private readonly string _dbPath;
     private readonly int _maxBufferSize;
-    private readonly ILogger<OfflineBufferService> _logger;
+    private readonly ILogger<OfflineBufferService>? _logger;
     private int _totalDroppedUnsynced;
     private readonly SemaphoreSlim _semaphore = new(1, 1);
 
@@ -25,7 +25,7 @@ public sealed class OfflineBufferService : IDisposable
         _dbPath = dbPath;
         _maxBufferSize = maxBufferSize;
         // The logger may stay null; every log call goes through ?. for that reason.
-        _logger = logger!;
+        _logger = logger;
         InitializeDatabase();
     }
 
