@@ -124,7 +124,7 @@ public class TEST5_FailureTrap
             Log($"  [READ_GENERAL] result={readResult} GetLastError={readErr} duration_ms={readMs} thread={readThreadId}({readApt})");
 
             // ── SSR_GetGeneralLogData: first call ──
-            string sEnroll = ""; int sV = 0, sY = 0, sMo = 0, sD = 0, sH = 0, sMi = 0, sS = 0, sM = 0, sWC = 0;
+            string sEnroll = ""; int sV = 0, sIo = 0, sY = 0, sMo = 0, sD = 0, sH = 0, sMi = 0, sS = 0, sWC = 0;
             bool ssrFirst = false;
             long ssrFirstMs = 0;
             int ssrFirstErr = -999;
@@ -135,7 +135,7 @@ public class TEST5_FailureTrap
             {
                 var sw = Stopwatch.StartNew();
                 ssrFirst = zkem.SSR_GetGeneralLogData(_machine, out sEnroll, out sV,
-                    out sY, out sMo, out sD, out sH, out sMi, out sS, out sM, ref sWC);
+                    out sIo, out sY, out sMo, out sD, out sH, out sMi, out sS, ref sWC);
                 sw.Stop();
                 ssrFirstMs = sw.ElapsedMilliseconds;
                 ssrFirstErr = GetError(zkem);
@@ -151,9 +151,9 @@ public class TEST5_FailureTrap
                 // Starts at 1 because the first record was already taken by the SSR_FIRST call.
                 // The loop only counts the records after it.
                 totalRecords = 1;
-                string eb = ""; int vb, yb, mob, db, hb, mib, sb, mb, wcb = 0;
+                string eb = ""; int vb, iob, yb, mob, db, hb, mib, sb, wcb = 0;
                 var sw = Stopwatch.StartNew();
-                while (zkem.SSR_GetGeneralLogData(_machine, out eb, out vb, out yb, out mob, out db, out hb, out mib, out sb, out mb, ref wcb))
+                while (zkem.SSR_GetGeneralLogData(_machine, out eb, out vb, out iob, out yb, out mob, out db, out hb, out mib, out sb, ref wcb))
                     totalRecords++;
                 sw.Stop();
                 ssrTotalMs = sw.ElapsedMilliseconds;
@@ -372,13 +372,13 @@ public class TEST5_FailureTrap
             Log($"  [READ] result={rr} GetLastError={re} logCount={lc}");
 
             // Check SSR
-            string e = ""; int v = 0, y = 0, mo = 0, d = 0, h = 0, mi = 0, s = 0, m = 0, wc = 0;
+            string e = ""; int v = 0, io = 0, y = 0, mo = 0, d = 0, h = 0, mi = 0, s = 0, wc = 0;
             // Short-circuits, so SSR is never called when the read failed. That is also why se
             // then reflects the read call.
-            bool ssr = rr && zkem.SSR_GetGeneralLogData(_machine, out e, out v, out y, out mo, out d, out h, out mi, out s, out m, ref wc);
+            bool ssr = rr && zkem.SSR_GetGeneralLogData(_machine, out e, out v, out io, out y, out mo, out d, out h, out mi, out s, ref wc);
             int se = GetError(zkem);
             int total = ssr ? 1 : 0;
-            if (ssr) while (zkem.SSR_GetGeneralLogData(_machine, out e, out v, out y, out mo, out d, out h, out mi, out s, out m, ref wc)) total++;
+            if (ssr) while (zkem.SSR_GetGeneralLogData(_machine, out e, out v, out io, out y, out mo, out d, out h, out mi, out s, ref wc)) total++;
             Log($"  [SSR] first={ssr} GetLastError={se} total={total}");
 
             // Zero records counts as FAIL even when the device log is really empty, so run this
@@ -423,11 +423,11 @@ public class TEST5_FailureTrap
             Log($"  [READ] result={rr} GetLastError={re} logCount={lc}");
 
             // Check SSR
-            string e = ""; int v = 0, y = 0, mo = 0, d = 0, h = 0, mi = 0, s = 0, m = 0, wc = 0;
-            bool ssr = rr && zkem.SSR_GetGeneralLogData(_machine, out e, out v, out y, out mo, out d, out h, out mi, out s, out m, ref wc);
+            string e = ""; int v = 0, io = 0, y = 0, mo = 0, d = 0, h = 0, mi = 0, s = 0, wc = 0;
+            bool ssr = rr && zkem.SSR_GetGeneralLogData(_machine, out e, out v, out io, out y, out mo, out d, out h, out mi, out s, ref wc);
             int se = GetError(zkem);
             int total = ssr ? 1 : 0;
-            if (ssr) while (zkem.SSR_GetGeneralLogData(_machine, out e, out v, out y, out mo, out d, out h, out mi, out s, out m, ref wc)) total++;
+            if (ssr) while (zkem.SSR_GetGeneralLogData(_machine, out e, out v, out io, out y, out mo, out d, out h, out mi, out s, ref wc)) total++;
             Log($"  [SSR] first={ssr} GetLastError={se} total={total}");
 
             // Same pass rule as RecoverE1. A device with an empty log reports FAIL.
