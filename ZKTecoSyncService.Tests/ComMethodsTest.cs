@@ -12,8 +12,6 @@ namespace ZKTecoSyncService.Tests
         [Fact]
         public void ListCOMMethods()
         {
-            // asm is not used; the method list comes from type alone.
-            var asm = typeof(zkemkeeper.CZKEMClass).Assembly;
             var type = typeof(zkemkeeper.CZKEMClass);
             
             Console.WriteLine("=== All public methods of CZKEMClass ===");

@@ -834,16 +834,4 @@ public class TEST2_ReaderFailureDiagnostic
         Console.WriteLine($"    -> Test 7 shows GetLastError is never checked; Test 8 shows");
         Console.WriteLine($"       the watchdog gap when SSR returns 0 but GetLogCount > 0");
     }
-
-    /// <summary>
-    /// This holder class is not used by any test here.
-    /// </summary>
-    private class CallbackCapture
-    {
-        public int ThreadId;
-        public ApartmentState Apartment;
-        public bool IsThreadPool;
-        public DateTime Timestamp;
-        public string? PersonnelCode;
-    }
 }

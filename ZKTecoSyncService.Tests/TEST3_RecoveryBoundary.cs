@@ -46,8 +46,8 @@ namespace ZKTecoSyncService.Tests
         /// </summary>
         private static int EnumerateSSR(CZKEMClass zkem, int machine, int maxRecords = 100_000)
         {
-            string cn = ""; int sn = 0, pns = 0, exNo = 0, mode = 0, io = 0, inOut = 0, ev = 0, heat = 0, pt = 0, count = 0;
-            while (count < maxRecords && zkem.SSR_GetGeneralLogData(machine, out cn, out sn, out pns, out exNo, out mode, out io, out inOut, out ev, out heat, ref pt)) count++;
+            string enrollNumber = ""; int verifyMode = 0, inOutMode = 0, year = 0, month = 0, day = 0, hour = 0, minute = 0, second = 0, workCode = 0, count = 0;
+            while (count < maxRecords && zkem.SSR_GetGeneralLogData(machine, out enrollNumber, out verifyMode, out inOutMode, out year, out month, out day, out hour, out minute, out second, ref workCode)) count++;
             return count;
         }
 
@@ -64,7 +64,7 @@ namespace ZKTecoSyncService.Tests
         // TEST3: Same CZKEM instance Disconnect → Reconnect → Enumerate
         // ═══════════════════════════════════════════════════════════════
         [Fact]
-        public void Test3()
+        public void Test3_SameInstanceReconnect()
         {
             Console.WriteLine($"TEST3: Same CZKEM Instance Reconnect | Device: {_ip}:{_port}");
             Console.WriteLine($"THREAD: id={Environment.CurrentManagedThreadId} apartment={Thread.CurrentThread.GetApartmentState()}\n");
@@ -180,7 +180,7 @@ namespace ZKTecoSyncService.Tests
         // TEST4: Dispose instance, recreate new CZKEM instance
         // ═══════════════════════════════════════════════════════════════
         [Fact]
-        public void Test4()
+        public void Test4_ComRecreate()
         {
             Console.WriteLine($"TEST4: Dispose/Recreate COM Instance | Device: {_ip}:{_port}");
             Console.WriteLine($"THREAD: id={Environment.CurrentManagedThreadId} apartment={Thread.CurrentThread.GetApartmentState()}\n");
@@ -295,7 +295,7 @@ namespace ZKTecoSyncService.Tests
         // TEST5: Spawn fresh child process with new COM runtime
         // ═══════════════════════════════════════════════════════════════
         [Fact]
-        public void Test5()
+        public void Test5_FreshProcess()
         {
             Console.WriteLine($"TEST5: Fresh Process | Device: {_ip}:{_port}\n");
 

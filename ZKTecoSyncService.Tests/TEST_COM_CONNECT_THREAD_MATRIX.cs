@@ -162,14 +162,12 @@ namespace ZKTecoSyncService.Tests
                 // returns.
                 connectThread.IsBackground = true;
 
-                var staOk = true;
                 try
                 {
                     connectThread.SetApartmentState(ApartmentState.STA);
                 }
                 catch (PlatformNotSupportedException)
                 {
-                    staOk = false;
                     r.ApartmentWarning = "SetApartmentState(STA) threw PlatformNotSupportedException";
                 }
 
