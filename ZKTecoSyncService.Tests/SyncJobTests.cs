@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
+using TerminalStandIn;
 using ZKTecoSyncService.Models;
 using ZKTecoSyncService.Services;
 
@@ -211,7 +212,8 @@ public class SyncUploadTests
 
 /// <summary>
 /// Jobs d (permanent failure), e and f through DeviceConnection: a 401 dead-letters after five
-/// attempts, punches wait out an API outage, and each cycle sends a heartbeat.
+/// attempts, punches wait out an API outage, a terminal that restarts is read again, and each
+/// cycle sends a heartbeat.
 /// </summary>
 public class SyncFailureTests
 {
@@ -253,6 +255,23 @@ public class SyncFailureTests
 
         Assert.Equal([("1001", "SENT")], h.Rows());
         Assert.Equal(0, h.Api.DuplicateCount);
+    }
+
+    [Fact]
+    public async Task TerminalRestart_IsReadAgain_WithoutANewService()
+    {
+        await using var h = await SyncHarness.StartAsync(punches: []);
+        var port = h.Terminal.Port;
+
+        await SyncHarness.RunAsync(h.Connection(h.ApiService()), async () =>
+        {
+            await SyncHarness.WaitUntil(() => h.Api.Heartbeats.ContainsKey(h.HeartbeatKey), "first cycle done");
+            h.Terminal.Dispose();
+            using var restarted = new Terminal(IPAddress.Loopback, port, 0, [new Punch(3502, new DateTime(2026, 12, 1, 9, 0, 0), 0)]);
+            restarted.Start();
+
+            await SyncHarness.WaitUntil(() => h.Api.Imported.Any(p => p.PersonnelCode == "3502"), "punch of the restarted terminal imported");
+        });
     }
 
     [Fact]

@@ -302,6 +302,10 @@ public partial class ZKTecoProtocol : IDisposable
                     // -999 marks that GetLastError did not overwrite the value.
                     var readGetLastError = -999;
                     zkem.GetLastError(ref readGetLastError);
+                    // A failed read with an error code (negative) is a lost or refused session,
+                    // not an empty device, so it takes the read-exception path that drops it.
+                    if (!readStatus && readGetLastError < 0)
+                        throw new IOException($"ReadGeneralLogData failed (error {readGetLastError})");
 
                     // Carrega o primeiro registro do buffer de leitura
                     var firstRecordSw = System.Diagnostics.Stopwatch.StartNew();
